@@ -93,7 +93,7 @@ namespace RenviRel.Lite
             tray.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) RestoreDock(); };
             try { tray.Visible = true; TrayCreated = true; } catch (Exception error) { LiteInstallation.Log("Tray icon failed: " + error.Message); }
             recent = LoadRecent(); ShowRecent();
-            signal.OnRegistered += value => UI(() => { code.Text = FormatCode(value); UpdateStatus(); });
+            signal.OnRegistered += value => UI(UpdateStatus);
             signal.OnConnectionStateChanged += _ => UI(UpdateStatus);
             signal.OnIncomingRequest += request => UI(() => Incoming(request));
             signal.OnPasswordAttempt += (request, password) => UI(() => PasswordAttempt(request, password));
@@ -177,6 +177,8 @@ namespace RenviRel.Lite
         void UpdateStatus()
         {
             string error = signal.LocalListenerError;
+            // Registration can finish before the window handle exists, so the code is read here too.
+            code.Text = signal.DeviceCode == null ? "— — —" : FormatCode(signal.DeviceCode);
             status.Text = signal.IsConnected ? "آماده برای اتصال" : "در حال اتصال به سرور…";
             if (error != null) status.Text += " · " + error;
             tray.Text = LiteInstallation.ProductName + (signal.DeviceCode == null ? "" : " · " + FormatCode(signal.DeviceCode));

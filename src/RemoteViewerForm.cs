@@ -366,8 +366,12 @@ namespace RenviRel.Lite
                     DockText.Draw(g, Labels[i], owner.font, Item(i), enabled ? Color.White : dark ? Color.FromArgb(148, 168, 191) : Color.FromArgb(110, 137, 162),
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.RightToLeft | TextFormatFlags.NoPadding);
                 }
-                Rectangle rest = Rectangle.FromLTRB(10, 0, Item(Labels.Length - 1).Left - 10, 39);
-                DockText.Draw(g, owner.PeerCode + "  ·  " + owner.StatusText, owner.font, rest, dark ? Color.FromArgb(172, 189, 209) : Color.FromArgb(97, 117, 138),
+                // The code is drawn on its own, left to right: inside right-to-left text the
+                // digit groups of "123 456 789" would come out in reverse order.
+                Color muted = dark ? Color.FromArgb(172, 189, 209) : Color.FromArgb(97, 117, 138);
+                int right = Item(Labels.Length - 1).Left - 10, peer = (int)Math.Ceiling(g.MeasureString(owner.PeerCode, owner.font).Width) + 4;
+                DockText.Draw(g, owner.PeerCode, owner.font, Rectangle.FromLTRB(Math.Max(10, right - peer), 0, right, 39), muted, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+                DockText.Draw(g, owner.StatusText, owner.font, Rectangle.FromLTRB(10, 0, right - peer - 12, 39), muted,
                     TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.RightToLeft);
             }
             protected override void OnMouseMove(MouseEventArgs e)

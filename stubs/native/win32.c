@@ -1,7 +1,8 @@
 /* Stand-in for the Windows DLLs RenviRel Lite imports (bcrypt, crypt32, kernel32, user32, gdi32,
- * shcore, shell32, advapi32, sas), mapped to this one library by the dllmaps in App.config.
- * AES-GCM and per-user data protection are real (OpenSSL libcrypto); the window, DPI, icon and
- * service calls give the plain answers of a 96-DPI desktop with no service manager. */
+ * shcore, shell32, advapi32, wtsapi32, userenv, sas), mapped to this one library by the dllmaps in
+ * App.config. AES-GCM and per-user data protection are real (OpenSSL libcrypto); the window, DPI,
+ * icon, service and session calls give the plain answers of a 96-DPI desktop with no native
+ * windows, no service manager and no Windows logon sessions. */
 #define _POSIX_C_SOURCE 200809L /* O_CLOEXEC, link */
 #include <errno.h>
 #include <fcntl.h>
@@ -273,6 +274,18 @@ BOOL DeleteDC(void *dc) { (void)dc; return 1; }
 void *CreateRectRgn(int32_t left, int32_t top, int32_t right, int32_t bottom) { (void)left; (void)top; (void)right; (void)bottom; return NULL; }
 int32_t SetWindowRgn(void *window, void *region, BOOL redraw) { (void)window; (void)region; (void)redraw; return 1; }
 intptr_t SetWindowLongPtrW(void *window, int32_t index, intptr_t value) { (void)window; (void)index; (void)value; return 0; }
+/* The same name gives the same id in every process, inside Windows' registered range 0xC000-0xFFFF. */
+uint32_t RegisterWindowMessageW(const uint16_t *name)
+{
+	uint32_t hash = 2166136261u;
+	if (!name || !*name) { errno = EINVAL; return 0; }
+	for (; *name; name++) hash = (hash ^ *name) * 16777619u;
+	return 0xC000 + hash % 0x4000;
+}
+/* Mono's windows are X11 windows, so there is no native top-level window to enumerate or post to. */
+BOOL EnumWindows(void *callback, intptr_t parameter) { (void)callback; (void)parameter; return 1; }
+int32_t GetWindowThreadProcessId(void *window, int32_t *pid) { (void)window; if (pid) *pid = 0; return 0; }
+BOOL PostMessageW(void *window, int32_t message, intptr_t wParam, intptr_t lParam) { (void)window; (void)message; (void)wParam; (void)lParam; errno = EINVAL; return 0; }
 /* No shell icons: the caller falls back to the application icon. */
 uintptr_t SHGetFileInfo(const uint16_t *path, uint32_t attributes, void *info, uint32_t size, uint32_t flags)
 { (void)path; (void)attributes; (void)flags; if (info) memset(info, 0, size); return 0; }
@@ -290,6 +303,24 @@ BOOL ChangeServiceConfig(void *service, uint32_t type, uint32_t start, uint32_t 
 { (void)service; (void)type; (void)start; (void)error; (void)binary; (void)group; (void)tag; (void)dependencies; (void)account; (void)password; (void)display; errno = ERROR_CALL_NOT_IMPLEMENTED; return 0; }
 BOOL DeleteService(void *service) { (void)service; errno = ERROR_CALL_NOT_IMPLEMENTED; return 0; }
 BOOL CloseServiceHandle(void *handle) { (void)handle; return 1; }
+
+/* ---- wtsapi32, userenv, the token half of advapi32, kernel32 handles: no Windows logon sessions
+ * here, so the machine-wide launcher finds no signed-in user and starts nothing. ---- */
+#define ERROR_NO_TOKEN 1008
+#define WAIT_FAILED 0xFFFFFFFFu
+BOOL WTSEnumerateSessions(void *server, int32_t reserved, int32_t version, void **info, int32_t *count)
+{ (void)server; (void)reserved; (void)version; if (info) *info = NULL; if (count) *count = 0; return 1; }
+void WTSFreeMemory(void *memory) { free(memory); }
+BOOL WTSQueryUserToken(int32_t session, void **token) { (void)session; if (token) *token = NULL; errno = ERROR_NO_TOKEN; return 0; }
+BOOL DuplicateTokenEx(void *token, uint32_t access, void *attributes, int32_t level, int32_t type, void **duplicate)
+{ (void)token; (void)access; (void)attributes; (void)level; (void)type; if (duplicate) *duplicate = NULL; errno = ERROR_NO_TOKEN; return 0; }
+BOOL CreateProcessAsUserW(void *token, const uint16_t *application, uint16_t *command, void *processAttributes, void *threadAttributes, BOOL inherit,
+	uint32_t flags, void *environment, const uint16_t *directory, void *startup, void *process)
+{ (void)token; (void)application; (void)command; (void)processAttributes; (void)threadAttributes; (void)inherit; (void)flags; (void)environment; (void)directory; (void)startup; (void)process; errno = ERROR_NO_TOKEN; return 0; }
+BOOL CreateEnvironmentBlock(void **environment, void *token, BOOL inherit) { (void)token; (void)inherit; if (environment) *environment = NULL; errno = ERROR_NO_TOKEN; return 0; }
+BOOL DestroyEnvironmentBlock(void *environment) { (void)environment; return 1; }
+uint32_t WaitForSingleObject(void *handle, int32_t milliseconds) { (void)handle; (void)milliseconds; errno = EINVAL; return WAIT_FAILED; }
+BOOL CloseHandle(void *handle) { (void)handle; return 1; }
 
 /* ---- sas.dll: no secure attention sequence to raise; the request is made visible on stderr. ---- */
 void SendSAS(BOOL asUser) { fprintf(stderr, "SendSAS(%s)\n", asUser ? "user" : "service"); }
