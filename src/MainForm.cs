@@ -144,7 +144,8 @@ namespace RenviRel.Lite
             if (shown && !Visible) { allowShow = true; Show(); }
             if (!shown && Visible && !motion.Animating) Hide();
             bool edge = !shown && !exiting && (!background || allowShow);
-            if (edge) { handle.Place(new Point(area.Right - handle.Width, area.Top + (area.Height - handle.Height) / 2)); if (!handle.Visible) handle.Show(); }
+            // Location is set as well as Place's native move, for window systems without SetWindowPos.
+            if (edge) { handle.Location = new Point(area.Right - handle.Width, area.Top + (area.Height - handle.Height) / 2); handle.Place(handle.Location); if (!handle.Visible) handle.Show(); }
             else if (handle.Visible) handle.Hide();
         }
         internal void RestoreDock() { allowShow = true; motion.SetExpanded(true); PlaceDock(); Activate(); }
