@@ -48,6 +48,8 @@ namespace RenviRel.Lite
         /// Groups a nine-digit code in threes ("123 456 789"); anything else, such as an IP
         /// address, is returned as it is.
         /// </summary>
+        /// <summary>Keeps a code's digit groups in order inside right-to-left text.</summary>
+        static string Ltr(string value) { return "\u202A" + value + "\u202C"; }
         internal static string FormatCode(string value) { return value != null && value.Length == 9 && value.All(char.IsDigit) ? value.Substring(0, 3) + " " + value.Substring(3, 3) + " " + value.Substring(6) : value ?? ""; }
 
         internal MainForm(bool hosting, bool background)
@@ -62,7 +64,8 @@ namespace RenviRel.Lite
             theme = AddButton("☾", 52, 12, 32, 28); theme.Click += (s, e) => { dark = !dark; ApplyTheme(); };
             collapse = AddButton("›", 16, 12, 32, 28); collapse.Click += (s, e) => motion.SetExpanded(false);
             codeCaption = AddLabel("کد این دستگاه", small, 16, 56, 278, 20);
-            code = AddLabel("— — —", large, 16, 76, 278, 42); code.RightToLeft = RightToLeft.No;
+            // A plain left-to-right label: inside right-to-left text the digit groups would reverse.
+            code = new Label { Text = "— — —", Font = large, Bounds = Rect(16, 76, 278, 42), TextAlign = ContentAlignment.MiddleRight, RightToLeft = RightToLeft.No }; Controls.Add(code);
             status = AddLabel("در حال اتصال به سرور…", small, 16, 120, 278, 20);
             pinCaption = AddLabel("رمز ثابت برای ورود بدون تأیید (۴ تا ۱۶ رقم)", small, 16, 150, 278, 20);
             pinField = new ConnectionPasswordField(pinInput, isDark, uiScale) { Bounds = Rect(104, 172, 190, 36) }; Controls.Add(pinField);
@@ -231,7 +234,7 @@ namespace RenviRel.Lite
                 for (int i = 0; i < devices.Count; i++)
                 {
                     NearbyDevice device = devices[i];
-                    var item = new ConnectionPasswordButton(() => dark, () => scale) { Text = device.Hostname + " · " + FormatCode(device.Code), Font = small, Bounds = Rect(18, 14 + i * 44, 294, 36) };
+                    var item = new ConnectionPasswordButton(() => dark, () => scale) { Text = device.Hostname + " · " + Ltr(FormatCode(device.Code)), Font = small, Bounds = Rect(18, 14 + i * 44, 294, 36) };
                     item.Click += (s, e) => { dialog.Close(); Connect(device.Code); };
                     dialog.Body.Controls.Add(item);
                 }
@@ -269,7 +272,7 @@ namespace RenviRel.Lite
             for (int i = 0; i < recent.Count; i++)
             {
                 RecentItem item = recent[i];
-                var name = new ConnectionPasswordButton(() => dark, () => scale) { Text = item.DisplayName, Font = small, Bounds = new Rectangle(P(40), i * P(36), P(220), P(32)) };
+                var name = new ConnectionPasswordButton(() => dark, () => scale) { Text = Ltr(item.DisplayName), Font = small, Bounds = new Rectangle(P(40), i * P(36), P(220), P(32)) };
                 var star = new ConnectionPasswordButton(() => dark, () => scale) { Text = item.Favorite ? "★" : "☆", Font = small, Bounds = new Rectangle(0, i * P(36), P(34), P(32)) };
                 name.Click += (s, e) => Connect(item.Code); star.Click += (s, e) => ToggleFavorite(item);
                 recentPanel.Controls.Add(name); recentPanel.Controls.Add(star);
@@ -313,7 +316,7 @@ namespace RenviRel.Lite
         /// </summary>
         void Incoming(IncomingRequest request)
         {
-            hostPeer = (string.IsNullOrEmpty(request.RequesterName) ? "دستگاه" : request.RequesterName) + " · " + FormatCode(request.RequesterCode);
+            hostPeer = (string.IsNullOrEmpty(request.RequesterName) ? "دستگاه" : request.RequesterName) + " · " + Ltr(FormatCode(request.RequesterCode));
             if (request.PasswordAttempt && PasswordPreference.Load() != null)
             {
                 signal.BeginPasswordChallengeAsync(request).ContinueWith(task => { if (task.IsFaulted) LiteInstallation.Log("Password challenge failed: " + task.Exception.GetBaseException().Message); });

@@ -286,10 +286,15 @@ namespace RenviRel.Lite
                     catch (Exception error) { MessageBox.Show(TopWindow, "ارسال Ctrl+Alt+Del انجام نشد: " + error.Message, LiteInstallation.ProductName); }
                     break;
                 case 4: Workspace?.ToggleFullscreen(); break;
-                case 5: EndSession(); break;
+                case 5:
+                    // Where no microphone can send, the switch says why instead of staying silent.
+                    if (!companion.Microphone.Toggle(signal.CurrentSessionId) && companion.Microphone.DeviceError != null)
+                        MessageBox.Show(TopWindow, companion.Microphone.DeviceError, LiteInstallation.ProductName);
+                    toolbar.Invalidate(); break;
+                case 6: EndSession(); break;
             }
         }
-        private bool Available(int index) { return index == 3 ? SessionOpen : index < 3 ? companion != null && !finished : index == 5 || Workspace != null; }
+        private bool Available(int index) { return index == 3 ? SessionOpen : index < 3 || index == 5 ? companion != null && !finished : index == 6 || Workspace != null; }
         protected override void OnFormClosed(FormClosedEventArgs e) { Teardown(); base.OnFormClosed(e); }
         /// <summary>
         /// Idempotent; runs from closing and from disposal. Ending the session and closing the
@@ -325,8 +330,8 @@ namespace RenviRel.Lite
         /// </summary>
         private sealed class Toolbar : Control
         {
-            private static readonly string[] Labels = { "گفت‌وگو", "فایل", "ابزارها", "Ctrl+Alt+Del", "تمام‌صفحه", "پایان" };
-            private static readonly int[] Widths = { 76, 56, 68, 100, 82, 60 };
+            private static readonly string[] Labels = { "گفت‌وگو", "فایل", "ابزارها", "Ctrl+Alt+Del", "تمام‌صفحه", "میکروفون", "پایان" };
+            private static readonly int[] Widths = { 76, 56, 68, 100, 82, 76, 60 };
             private readonly RemoteViewerForm owner;
             private int hover = -1;
             internal Toolbar(RemoteViewerForm owner)

@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace RenviRel.Lite.Tests
+{
+    static class Support
+    {
+        internal static readonly string Repo = FindRepo();
+        static string FindRepo()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "RenviRelLite.csproj"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return dir;
+        }
+        internal static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "renvirel-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir); return dir;
+        }
+        /// <summary>A fresh LocalApplicationData (Mono reads XDG_DATA_HOME on every call), so a fresh identity.</summary>
+        internal static string FreshData() { string dir = TempDir(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir); return dir; }
+        /// <summary>Runs body on an STA thread, as Program.Main does, and rethrows what it throws.</summary>
+        internal static void Sta(Action body)
+        {
+            Exception error = null;
+            var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
+            thread.SetApartmentState(ApartmentState.STA); thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "STA thread hung");
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+        internal static bool Pump(Func<bool> done, int ms = 20000)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done()) { if (clock.ElapsedMilliseconds > ms) return false; Application.DoEvents(); Thread.Sleep(10); }
+            return true;
+        }
+    }
+
+    /// <summary>The signaling stand-in on 127.0.0.1:5081, up for the whole collection.</summary>
+    public sealed class SignalingFixture : IDisposable
+    {
+        internal const string Url = "http://127.0.0.1:5081/";
+        readonly Process server;
+        public SignalingFixture()
+        {
+            server = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(Support.Repo, "stubs/signaling/bin/Debug/net10.0/signaling.dll") + "\" --urls http://127.0.0.1:5081")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            server.OutputDataReceived += delegate { }; server.ErrorDataReceived += delegate { };
+            server.BeginOutputReadLine(); server.BeginErrorReadLine();
+            using (var http = new HttpClient())
+                for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(30) && !server.HasExited; Thread.Sleep(200))
+                    try { if (http.PostAsync(Url + "remote/negotiate?negotiateVersion=1", new StringContent("")).Result.IsSuccessStatusCode) return; }
+                    catch (AggregateException) { }
+            Dispose(); throw new InvalidOperationException("The signaling stand-in did not answer negotiate.");
+        }
+        public void Dispose() { try { server.Kill(); server.WaitForExit(5000); } catch (InvalidOperationException) { } server.Dispose(); }
+    }
+
+    [CollectionDefinition("signaling")]
+    public sealed class SignalingCollection : ICollectionFixture<SignalingFixture> { }
+}
