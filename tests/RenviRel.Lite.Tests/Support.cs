@@ -18,11 +18,16 @@ namespace RenviRel.Lite.Tests
             while (!File.Exists(Path.Combine(dir, "RenviRelLite.csproj"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             return dir;
         }
-        internal static string TempDir()
+        // Every folder a run makes sits under one root, removed when the test domain goes.
+        static readonly string Root = Scratch();
+        static string Scratch()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "renvirel-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir); return dir;
+            string root = Path.Combine(Path.GetTempPath(), "renvirel-tests-" + Guid.NewGuid().ToString("N"));
+            EventHandler remove = delegate { try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } };
+            AppDomain.CurrentDomain.DomainUnload += remove; AppDomain.CurrentDomain.ProcessExit += remove;
+            return root;
         }
+        internal static string TempDir() { return Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName; }
         /// <summary>A fresh LocalApplicationData (Mono reads XDG_DATA_HOME on every call), so a fresh identity.</summary>
         internal static string FreshData() { string dir = TempDir(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir); return dir; }
         /// <summary>Runs body on an STA thread, as Program.Main does, and rethrows what it throws.</summary>
