@@ -107,7 +107,7 @@ namespace RenviRel.Lite
                         : answer.Message == "denied" || string.IsNullOrEmpty(answer.Message) ? "میزبان درخواست اتصال را رد کرد." : "درخواست اتصال رد شد: " + answer.Message);
                     return;
                 }
-                companion = new SessionCompanion(this, signal, engine, family, dark) { PeerLabel = PeerCode };
+                companion = new SessionCompanion(this, signal, engine, family, dark) { PeerLabel = "\u202A" + PeerCode + "\u202C" };
                 Status("در حال برقراری تصویر…", false);
                 await starting;
                 string engineIdentity = await engine.EnsureReadyAsync(35000, token);

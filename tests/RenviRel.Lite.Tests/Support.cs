@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -30,13 +31,24 @@ namespace RenviRel.Lite.Tests
         internal static string TempDir() { return Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName; }
         /// <summary>A fresh LocalApplicationData (Mono reads XDG_DATA_HOME on every call), so a fresh identity.</summary>
         internal static string FreshData() { string dir = TempDir(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir); return dir; }
-        /// <summary>Runs body on an STA thread, as Program.Main does, and rethrows what it throws.</summary>
+        /// <summary>
+        /// Runs body on the one STA thread that every window test shares, as Program.Main runs the
+        /// app on one thread, and rethrows what it throws. Mono's WindowsFormsSynchronizationContext
+        /// posts every await's continuation to the thread that first made it.
+        /// </summary>
+        static readonly BlockingCollection<Action> ui = UiThread();
+        static BlockingCollection<Action> UiThread()
+        {
+            var work = new BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start();
+            return work;
+        }
         internal static void Sta(Action body)
         {
-            Exception error = null;
-            var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            thread.SetApartmentState(ApartmentState.STA); thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "STA thread hung");
+            Exception error = null; var done = new ManualResetEventSlim();
+            ui.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+            Assert.True(done.Wait(TimeSpan.FromMinutes(4)), "STA thread hung");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
         internal static bool Pump(Func<bool> done, int ms = 20000)

@@ -16,10 +16,13 @@ namespace RenviRel.Audio {
     /// </summary>
     internal sealed class SessionMicrophone : IDisposable {
         /// <summary>
-        /// 16 kHz mono 16-bit: speech needs no more, and 100 ms is 3200 bytes, half the 6410-byte
-        /// packet bound.
+        /// Format is 16 kHz mono 16-bit: speech needs no more, and 100 ms is 3200 bytes, half the
+        /// 6410-byte packet bound. Mono lays out every field type of a class as soon as a method that creates it is
+        /// compiled: Program.Main, before its resolver for the embedded NAudio exists. So the NAudio
+        /// objects live in this holder, which is laid out only once a microphone is used.
         /// </summary>
-        static readonly WaveFormat Format = new WaveFormat(16000, 16, 1);
+        sealed class Audio { internal static readonly WaveFormat Format = new WaveFormat(16000, 16, 1); internal WaveInEvent capture; internal WaveOutEvent player; internal BufferedWaveProvider buffer; }
+        readonly Audio audio = new Audio();
         const int ChunkMilliseconds = 100, MaxPacket = 6400, MaxBacklog = 10;
         /// <summary>
         /// Set once WinMM turns out to be absent (Mono), so the probe each second does not throw again.
@@ -27,12 +30,12 @@ namespace RenviRel.Audio {
         static string platformError;
         readonly Func<Guid, bool> canSend, canPlay; readonly Func<Guid, string, byte[], Task> send; readonly Action<string> log;
         readonly object gate = new object();
-        WaveInEvent capture; Guid sending; WaveOutEvent player; BufferedWaveProvider buffer; Guid playing;
+        Guid sending; Guid playing;
         int captureDevice = -1, sinkDevice = -1, backlog; string operationError; bool disposed;
         Task outgoing = Task.CompletedTask;
         internal bool HasMicrophone { get { return captureDevice >= 0; } }
         internal bool HasVirtualSink { get { return sinkDevice >= 0; } }
-        internal bool IsSending { get { return capture != null; } }
+        internal bool IsSending { get { return audio.capture != null; } }
         internal string DeviceError { get; private set; }
         /// <summary>
         /// Raised on any thread when devices, sending or an error change.
@@ -53,8 +56,8 @@ namespace RenviRel.Audio {
             string before = State();
             lock (gate) {
                 Probe();
-                if (capture != null && !canSend(sending)) StopCapture(false);
-                if (player != null && !canPlay(playing)) StopPlayer();
+                if (audio.capture != null && !canSend(sending)) StopCapture(false);
+                if (audio.player != null && !canPlay(playing)) StopPlayer();
             }
             if (State() != before) Changed?.Invoke();
         }
@@ -71,7 +74,7 @@ namespace RenviRel.Audio {
             if (disposed) return false;
             string before = State();
             lock (gate) {
-                if (capture != null) StopCapture(true);
+                if (audio.capture != null) StopCapture(true);
                 else if (canSend(session) && HasMicrophone) StartCapture(session);
                 Probe();
             }
@@ -89,7 +92,7 @@ namespace RenviRel.Audio {
                 else if (kind == "microphone-input" && data.Length <= 6410 && data.Length % 2 == 0) {
                     Play(session);
                     // Delay that built up while the network stalled is dropped rather than kept forever.
-                    if (buffer != null) { if (buffer.BufferedDuration > TimeSpan.FromMilliseconds(600)) buffer.ClearBuffer(); buffer.AddSamples(data, 0, data.Length); }
+                    if (audio.buffer != null) { if (audio.buffer.BufferedDuration > TimeSpan.FromMilliseconds(600)) audio.buffer.ClearBuffer(); audio.buffer.AddSamples(data, 0, data.Length); }
                 }
                 Probe();
             }
@@ -132,9 +135,9 @@ namespace RenviRel.Audio {
             DeviceError = reasons.Count == 0 ? null : string.Join(" ", reasons);
         }
         void StartCapture(Guid session) {
-            var wave = new WaveInEvent { DeviceNumber = captureDevice, WaveFormat = Format, BufferMilliseconds = ChunkMilliseconds, NumberOfBuffers = 3 };
+            var wave = new WaveInEvent { DeviceNumber = captureDevice, WaveFormat = Audio.Format, BufferMilliseconds = ChunkMilliseconds, NumberOfBuffers = 3 };
             wave.DataAvailable += (s, e) => {
-                lock (gate) if (capture != wave) return;
+                lock (gate) if (audio.capture != wave) return;
                 for (int offset = 0; offset < e.BytesRecorded; offset += MaxPacket) {
                     var chunk = new byte[Math.Min(MaxPacket, e.BytesRecorded - offset)]; Buffer.BlockCopy(e.Buffer, offset, chunk, 0, chunk.Length);
                     Queue(session, "microphone-input", chunk);
@@ -143,12 +146,12 @@ namespace RenviRel.Audio {
             wave.RecordingStopped += (s, e) => { if (e.Exception != null) Failed(session, "ضبط میکروفون متوقف شد: " + e.Exception.Message); };
             try { wave.StartRecording(); }
             catch (Exception error) { wave.Dispose(); operationError = "ضبط میکروفون شروع نشد: " + error.Message; log("Microphone capture failed: " + error); return; }
-            capture = wave; sending = session; operationError = null;
+            audio.capture = wave; sending = session; operationError = null;
             Queue(session, "microphone-state", Encoding.UTF8.GetBytes("{\"sending\":true}"));
         }
         void StopCapture(bool announce) {
-            var wave = capture; if (wave == null) return;
-            capture = null; wave.Dispose();
+            var wave = audio.capture; if (wave == null) return;
+            audio.capture = null; wave.Dispose();
             if (announce) Queue(sending, "microphone-state", Encoding.UTF8.GetBytes("{\"sending\":false}"));
         }
         /// <summary>
@@ -168,21 +171,21 @@ namespace RenviRel.Audio {
         }
         void Failed(Guid session, string reason) {
             string before = State();
-            lock (gate) { if (capture == null || sending != session) return; StopCapture(false); operationError = reason; Probe(); }
+            lock (gate) { if (audio.capture == null || sending != session) return; StopCapture(false); operationError = reason; Probe(); }
             log("Microphone stopped: " + reason);
             if (State() != before) Changed?.Invoke();
         }
         void Play(Guid session) {
-            if (player != null && playing == session) return;
+            if (audio.player != null && playing == session) return;
             StopPlayer();
             if (!HasVirtualSink) return;
-            var provider = new BufferedWaveProvider(Format) { BufferDuration = TimeSpan.FromSeconds(1), DiscardOnBufferOverflow = true };
+            var provider = new BufferedWaveProvider(Audio.Format) { BufferDuration = TimeSpan.FromSeconds(1), DiscardOnBufferOverflow = true };
             var output = new WaveOutEvent { DeviceNumber = sinkDevice, DesiredLatency = 200 };
             try { output.Init(provider); output.Play(); }
             catch (Exception error) { output.Dispose(); operationError = "پخش در میکروفون مجازی ممکن نشد: " + error.Message; log("Microphone playback failed: " + error); return; }
-            player = output; buffer = provider; playing = session; operationError = null;
+            audio.player = output; audio.buffer = provider; playing = session; operationError = null;
         }
-        void StopPlayer() { var output = player; player = null; buffer = null; output?.Dispose(); }
+        void StopPlayer() { var output = audio.player; audio.player = null; audio.buffer = null; output?.Dispose(); }
         static bool Sending(byte[] data) {
             try { object value; return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(data)).TryGetValue("sending", out value) && true.Equals(value); }
             catch (Exception) { return false; }

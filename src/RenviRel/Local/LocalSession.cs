@@ -117,8 +117,8 @@ namespace RenviRel.Local {
                 reader.MoveToContent(); reader.ReadStartElement("root");
                 while (reader.MoveToContent() == XmlNodeType.Element) {
                     string name = reader.LocalName;
-                    if (name.Equals("SessionId", StringComparison.Ordinal)) { if (actual != null) throw new InvalidDataException("Duplicate session field."); actual = reader.ReadElementContentAsString(); }
-                    else if (name.Equals("Kind", StringComparison.Ordinal)) { if (kind != null) throw new InvalidDataException("Duplicate packet kind."); kind = reader.ReadElementContentAsString(); }
+                    if (name.Equals("sessionId", StringComparison.Ordinal)) { if (actual != null) throw new InvalidDataException("Duplicate session field."); actual = reader.ReadElementContentAsString(); }
+                    else if (name.Equals("kind", StringComparison.Ordinal)) { if (kind != null) throw new InvalidDataException("Duplicate packet kind."); kind = reader.ReadElementContentAsString(); }
                     else reader.Skip();
                 }
             }
