@@ -22,7 +22,7 @@ namespace RenviRel.Lite
     /// </summary>
     internal sealed class MainForm : Form
     {
-        readonly bool background; bool dark, exiting, allowShow; string readyId;
+        readonly bool background; bool dark, exiting, allowShow;
         readonly float scale = DockScaling.ForScreen(Screen.PrimaryScreen);
         readonly FontFamily family = UiFamily();
         readonly LiteIdentity identity = new LiteIdentity();
@@ -156,7 +156,7 @@ namespace RenviRel.Lite
         /// A background start never shows the form, so Shown never fires and readiness is signalled
         /// here instead.
         /// </summary>
-        internal void SetBackgroundReadyId(string id) { readyId = id; if (background) LiteTrayReady.Signal(readyId, TrayCreated); }
+        internal void SetBackgroundReadyId(string id) { if (background) LiteTrayReady.Signal(id, TrayCreated); }
         protected override void SetVisibleCore(bool value) { base.SetVisibleCore(value && (!background || allowShow) && !exiting); }
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
