@@ -21,19 +21,16 @@ namespace RenviRel.Lite.Tests
         /// The viewer's identity comes from its own data folder; everything read later (the saved
         /// PIN, the engines) from the host's. Message boxes are closed as they open and counted.
         /// </summary>
-        static void Session(string savedPin, string typedPin, Action<RemoteViewerForm, SignalRClient, List<Form>> check)
+        internal static void Session(string savedPin, string typedPin, Action<RemoteViewerForm, SignalRClient, List<Form>> check)
         {
             Support.FreshData(); var viewerIdentity = new LiteIdentity();
             Support.FreshData(); PasswordPreference.Save(savedPin);
             Support.Sta(() =>
             {
                 DockScaling.Initialize();
-                var boxes = new List<Form>();
-                var dismiss = new Timer { Interval = 100 };
-                dismiss.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray()) { boxes.Add(box); box.Close(); } };
-                dismiss.Start();
+                var boxes = new List<Form>(); Timer dismiss = Dismiss(boxes);
                 var host = new MainForm(true, false);
-                var signal = (SignalRClient)typeof(MainForm).GetField("signal", Private).GetValue(host);
+                var signal = Field<SignalRClient>(host, "signal");
                 Assert.True(Support.Pump(() => signal.DeviceCode != null), "host did not register");
                 using (var standby = new NativeEngineStandby())
                 using (var workspace = new SessionWorkspace(FontFamily.GenericSansSerif, false))
@@ -42,13 +39,27 @@ namespace RenviRel.Lite.Tests
                     workspace.Add(viewer); viewer.Connect();
                     check(viewer, signal, boxes);
                 }
-                typeof(MainForm).GetMethod("Exit", Private).Invoke(host, null);
+                Exit(host);
                 dismiss.Dispose();
             });
         }
-        static SessionDialog Approval() { return Application.OpenForms.OfType<SessionDialog>().FirstOrDefault(d => d.Text == "درخواست اتصال" && d.Visible); }
-        static void Click(Control root, string text) { ((Button)All(root).First(c => c is Button && c.Text == text)).PerformClick(); }
-        static IEnumerable<Control> All(Control root) { foreach (Control child in root.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
+        internal static Timer Dismiss(List<Form> boxes)
+        {
+            var dismiss = new Timer { Interval = 100 };
+            dismiss.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray()) { boxes.Add(box); box.Close(); } };
+            dismiss.Start(); return dismiss;
+        }
+        /// <summary>A private field, looked up the class chain (Mono's dialogs keep theirs in base classes).</summary>
+        internal static T Field<T>(object owner, string name)
+        {
+            for (Type type = owner.GetType(); type != null; type = type.BaseType) { FieldInfo field = type.GetField(name, Private); if (field != null) return (T)field.GetValue(owner); }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
+        /// <summary>Mono's Application.Exit leaves a quit that the next modal loop would take unless events are pumped once.</summary>
+        internal static void Exit(MainForm dock) { typeof(MainForm).GetMethod("Exit", Private).Invoke(dock, null); Application.DoEvents(); }
+        internal static SessionDialog Approval() { return Application.OpenForms.OfType<SessionDialog>().FirstOrDefault(d => d.Text == "درخواست اتصال" && d.Visible); }
+        internal static void Click(Control root, string text) { ((Button)All(root).First(c => c is Button && c.Text == text)).PerformClick(); }
+        internal static IEnumerable<Control> All(Control root) { foreach (Control child in root.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
 
         /// <summary>
         /// A PIN typed in Persian digits that matches the saved one admits the viewer without the
