@@ -268,7 +268,7 @@ namespace RenviRel.Lite
         void ShowRecent()
         {
             foreach (Control old in recentPanel.Controls.Cast<Control>().ToArray()) old.Dispose();
-            if (recent.Count == 0) recentPanel.Controls.Add(new ConnectionPasswordHint { Text = "هنوز به دستگاهی وصل نشده‌اید.", Font = small, Bounds = new Rectangle(0, 0, P(260), P(24)) });
+            if (recent.Count == 0) recentPanel.Controls.Add(new ConnectionPasswordHint { Text = "هنوز به دستگاهی وصل نشده‌اید.", Font = small, Bounds = new Rectangle(0, 0, P(260), P(24)), ForeColor = status.ForeColor });
             for (int i = 0; i < recent.Count; i++)
             {
                 RecentItem item = recent[i];
@@ -302,6 +302,7 @@ namespace RenviRel.Lite
             foreach (Label label in new[] { codeCaption, status, pinCaption, connectCaption, connectStatus, recentCaption }) label.ForeColor = muted;
             targetInput.BackColor = dark ? Color.FromArgb(13, 24, 41) : Color.FromArgb(244, 248, 252); targetInput.ForeColor = text;
             recentPanel.BackColor = hostPanel.BackColor = BackColor;
+            foreach (Control hint in recentPanel.Controls) if (hint is Label) hint.ForeColor = muted;
             pinField.ApplyTheme(); targetPinField.ApplyTheme();
             workspace?.ApplyTheme(dark);
             if (workspace != null) foreach (RemoteViewerForm viewer in workspace.Viewers) viewer.ApplyTheme(dark);
