@@ -39,6 +39,8 @@ namespace RenviRel.Lite.Tests
                 host.OnSessionPacket += (id, kind, data) => atHost.TrySetResult(kind + " " + Encoding.UTF8.GetString(data));
                 viewer.OnSessionPacket += (id, kind, data) => atViewer.TrySetResult(kind + " " + Encoding.UTF8.GetString(data));
                 host.OnSessionEnded += () => ended.TrySetResult(true);
+                // The viewer's session opens when the host's answer arrives, which may follow the request's return.
+                var answered = new TaskCompletionSource<bool>(); viewer.OnAnswerReceived += answer => answered.TrySetResult(answer.Approved);
 
                 await viewer.StartLocalAt(IPAddress.Loopback, viewerIdentity, prompt => { prompts.Add(prompt); return Task.FromResult(true); }, port);
                 Assert.Contains(host.LocalFingerprint, Assert.Single(prompts));
@@ -46,6 +48,7 @@ namespace RenviRel.Lite.Tests
                 IncomingRequest request = await Within(incoming.Task);
                 Assert.True(await host.AnswerRequestAsync(request, true));
                 Assert.Equal(request.SessionId, await Within(requested));
+                Assert.True(await Within(answered.Task));
                 Assert.True(viewer.IsLocal && host.IsLocal && viewer.SessionActive && host.SessionActive);
 
                 await viewer.SendForSessionAsync(viewer.CurrentSessionId, "chat", Encoding.UTF8.GetBytes("سلام"));
