@@ -183,8 +183,8 @@ namespace RenviRel.Lite
             string error = signal.LocalListenerError;
             // Registration can finish before the window handle exists, so the code is read here too.
             code.Text = signal.DeviceCode == null ? "— — —" : FormatCode(signal.DeviceCode);
-            status.Text = signal.IsConnected ? "آماده برای اتصال" : "در حال اتصال به سرور…";
-            if (error != null) status.Text += " · " + error;
+            // One line holds one message: a listener that cannot bind says so until its retry succeeds.
+            status.Text = error ?? (signal.IsConnected ? "آماده برای اتصال" : "در حال اتصال به سرور…");
             tray.Text = LiteInstallation.ProductName + (signal.DeviceCode == null ? "" : " · " + FormatCode(signal.DeviceCode));
         }
         void SavePin()
