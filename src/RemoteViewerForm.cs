@@ -241,7 +241,9 @@ namespace RenviRel.Lite
             Rectangle r = tile.Bounds;
             double x = Math.Max(0, Math.Min(1, (e.X - r.X) / (double)Math.Max(1, r.Width - 1))), y = Math.Max(0, Math.Min(1, (e.Y - r.Y) / (double)Math.Max(1, r.Height - 1)));
             string button = e.Button == MouseButtons.Right ? "right" : e.Button == MouseButtons.Middle ? "middle" : "left";
-            Quiet(engine.SendMouseAsync(action, x, y, action == "wheel" ? e.Delta : 0, button));
+            // The tile's fraction lands on a whole host pixel, which the engine gets as a fraction of the desktop.
+            Point host = RemoteMonitorLayout.MapToHost(tile.Display, x, y);
+            Quiet(engine.SendMouseAsync(action, host.X / (double)Math.Max(1, size.Width - 1), host.Y / (double)Math.Max(1, size.Height - 1), action == "wheel" ? e.Delta : 0, button));
         }
         protected override void OnMouseMove(MouseEventArgs e)
         {
