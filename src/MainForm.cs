@@ -29,7 +29,7 @@ namespace RenviRel.Lite
         readonly SignalRClient signal = new SignalRClient();
         readonly NativeEngineStandby standby = new NativeEngineStandby();
         readonly string serverUrl = Setting("SignalingUrl", "https://signal.example/");
-        readonly DockMotion motion; DockOverlay handle; readonly NotifyIcon tray = new NotifyIcon();
+        readonly DockMotion motion; readonly DockOverlay handle; readonly NotifyIcon tray = new NotifyIcon();
         readonly LiteReleaseUpdater updater; readonly Timer poll = new Timer { Interval = 2000 };
         readonly List<SessionDialog> dialogs = new List<SessionDialog>();
         readonly Font small, regular, large; readonly Label title, codeCaption, code, status, pinCaption, connectCaption, connectStatus, recentCaption, hostStatus;
@@ -88,7 +88,8 @@ namespace RenviRel.Lite
             foreach (TextBox box in new[] { pinInput, targetPinInput }) box.Font = regular;
             Rectangle area = Screen.PrimaryScreen.WorkingArea; Location = new Point(area.Right - Width, area.Top + Math.Max(0, (area.Height - Height) / 2));
             // The edge handle is its own window; the dock collapses into it and a click expands it.
-            handle = new DockOverlay(HandleImage(), () => RestoreDock()); handle.BackgroundImage = HandleImage();
+            // Windows paints the layered handle from its bitmap; elsewhere the same bitmap is its background.
+            Bitmap edgeImage = HandleImage(); handle = new DockOverlay(edgeImage, () => RestoreDock()) { BackgroundImage = edgeImage };
             motion = new DockMotion(!background, PlaceDock, () => true);
             tray.Icon = Icon; tray.Text = LiteInstallation.ProductName;
             tray.ContextMenuStrip = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
@@ -222,13 +223,12 @@ namespace RenviRel.Lite
 
         void ShowNearby()
         {
-            List<NearbyDevice> devices;
             nearby.Enabled = false;
             Task.Run(() => signal.GetNearbyDevicesAsync()).ContinueWith(task => UI(() =>
             {
                 nearby.Enabled = true;
                 if (task.IsFaulted) { Say("اتصال به سرور برقرار نیست؛ دستگاه‌های نزدیک در دسترس نیستند."); return; }
-                devices = task.Result;
+                List<NearbyDevice> devices = task.Result;
                 SessionDialog dialog = Dialog("دستگاه‌های نزدیک", 330, 70 + Math.Max(1, devices.Count) * 44);
                 if (devices.Count == 0) dialog.Body.Controls.Add(new ConnectionPasswordHint { Text = "دستگاهی در همین شبکه پیدا نشد.", Font = regular, Bounds = Rect(18, 14, 294, 30) });
                 for (int i = 0; i < devices.Count; i++)

@@ -90,7 +90,7 @@ namespace RenviRel.Lite.Tests
                 Assert.True(form.TrayCreated);
                 form.RestoreDock();
                 Assert.True(Support.Pump(() => form.Visible), "dock did not come back");
-                typeof(MainForm).GetMethod("Exit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(form, null);
+                SessionTests.Exit(form);
             });
         }
     }

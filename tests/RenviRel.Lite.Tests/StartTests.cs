@@ -36,7 +36,7 @@ namespace RenviRel.Lite.Tests
                 form.RestoreDock();
                 Assert.True(Support.Pump(() => form.Visible), "dock did not come back");
 
-                typeof(MainForm).GetMethod("Exit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(form, null);
+                SessionTests.Exit(form);
                 Assert.True(Support.Pump(() => form.IsDisposed && Application.OpenForms.Count == 0), "windows left open after exit");
             });
         }
