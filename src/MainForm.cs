@@ -113,6 +113,9 @@ namespace RenviRel.Lite
                 updater.Start();
             }
             ApplyTheme(); CreateHandle(); PlaceDock();
+            // Mono ticks no timer of this thread (the dock's slide, the status poll) while the main form of
+            // Application.Run has not loaded, and a background start never shows it: it loads here and stays hidden.
+            if (background) { OnCreateControl(); Hide(); }
         }
         Rectangle Rect(int x, int y, int w, int h) { return new Rectangle(P(x), P(y), P(w), P(h)); }
         Label AddLabel(string text, Font font, int x, int y, int w, int h) { var label = new ConnectionPasswordHint { Text = text, Font = font, Bounds = Rect(x, y, w, h) }; Controls.Add(label); return label; }
@@ -347,6 +350,9 @@ namespace RenviRel.Lite
         }
         async void Answer(IncomingRequest request, bool approved, string message)
         {
+            // The answer leaves the microphone out unless the virtual cable is there, and the companion that keeps this
+            // current is made only after the answer: the inventory that every start begins tells it first.
+            await RenviRel.Audio.WindowsMicrophoneDevices.Start(); signal.MicrophoneSinkAvailable = RenviRel.Audio.WindowsMicrophoneDevices.VirtualError == null;
             bool active = await signal.AnswerRequestAsync(request, approved, message);
             if (!active) return;
             hostSession = request.SessionId; hostRoute = null;

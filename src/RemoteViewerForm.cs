@@ -281,7 +281,7 @@ namespace RenviRel.Lite
             {
                 case 0: companion?.ShowChat(); break;
                 case 1: companion?.ChooseFile((Form)TopWindow ?? this); break;
-                case 2: companion?.ShowDetails(PeerCode, StatusText); break;
+                case 2: companion?.ShowDetails(companion.PeerLabel, StatusText); break;
                 case 3:
                     if (!SessionOpen) return;
                     try { await engine.SendSecureAttentionAsync(); }
@@ -289,8 +289,9 @@ namespace RenviRel.Lite
                     break;
                 case 4: Workspace?.ToggleFullscreen(); break;
                 case 5:
-                    // Where no microphone can send, the switch says why instead of staying silent.
-                    if (!companion.Microphone.Toggle(signal.CurrentSessionId) && companion.Microphone.DeviceError != null)
+                    // Where switching on does not start sending, the switch says why instead of staying silent; switching off says nothing.
+                    bool on = !companion.Microphone.IsSending;
+                    if (!companion.Microphone.Toggle(signal.CurrentSessionId) && on && companion.Microphone.DeviceError != null)
                         MessageBox.Show(TopWindow, companion.Microphone.DeviceError, LiteInstallation.ProductName);
                     toolbar.Invalidate(); break;
                 case 6: EndSession(); break;

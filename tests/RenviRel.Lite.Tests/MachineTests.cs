@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace RenviRel.Lite.Tests
@@ -75,7 +76,11 @@ namespace RenviRel.Lite.Tests
         [InlineData(false, "--portable")]
         public void BackgroundStartFlags(bool background, params string[] args) { Assert.Equal(background, Program.BackgroundStart(args)); }
 
-        /// <summary>A background start keeps the dock hidden with only the tray icon until the dock is restored.</summary>
+        /// <summary>
+        /// A background start keeps the dock hidden with only the tray icon until the tray's «نمایش»
+        /// brings it back. The dock runs in Application.Run as Program runs it (Mono ticks the dock's
+        /// timers only in that loop), driven from another thread.
+        /// </summary>
         [Fact]
         public void BackgroundStartStaysInTheTray()
         {
@@ -85,12 +90,20 @@ namespace RenviRel.Lite.Tests
                 DockScaling.Initialize();
                 var form = new MainForm(true, true);
                 form.SetBackgroundReadyId(Guid.NewGuid().ToString("N"));
-                form.Show(); // as Application.Run does
-                Assert.False(Support.Pump(() => form.Visible, 3000), "background start showed the dock");
+                var menu = SessionTests.Field<NotifyIcon>(form, "tray").ContextMenuStrip.Items;
+                Func<int, bool> shows = ms => SpinWait.SpinUntil(() => { Thread.Sleep(50); return (bool)form.Invoke(new Func<bool>(() => form.Visible)); }, ms);
+                bool hidden = false, back = false;
+                Task.Run(() =>
+                {
+                    hidden = !shows(3000);
+                    form.Invoke(new Action(() => menu[0].PerformClick()));
+                    back = shows(20000);
+                    form.BeginInvoke(new Action(() => menu[1].PerformClick()));
+                });
+                Application.Run(form);
+                Assert.True(hidden, "background start showed the dock");
                 Assert.True(form.TrayCreated);
-                form.RestoreDock();
-                Assert.True(Support.Pump(() => form.Visible), "dock did not come back");
-                SessionTests.Exit(form);
+                Assert.True(back, "dock did not come back");
             });
         }
     }
