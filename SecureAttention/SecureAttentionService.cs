@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using Microsoft.Win32;
 
 namespace RenviRel.Lite.SecureAttention {
     /// <summary>
@@ -68,7 +69,7 @@ namespace RenviRel.Lite.SecureAttention {
                     var request = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(body));
                     object operation;
                     if (request == null || !request.TryGetValue("operation", out operation) || !"sas".Equals(operation)) reply = Refuse("unknown operation");
-                    else { SendSAS(false); reply = "{\"ok\":true}"; }
+                    else { Send(pipe); reply = "{\"ok\":true}"; }
                 }
                 catch (Exception error) when (!(error is IOException) && !(error is OperationCanceledException)) { reply = Refuse(error.Message); }
                 catch { return; }
@@ -82,6 +83,20 @@ namespace RenviRel.Lite.SecureAttention {
                 }
                 catch { }
             }
+        }
+        /// <summary>
+        /// SendSAS does nothing unless the machine's policy lets services generate the SAS
+        /// (SoftwareSASGeneration 1, or 3 with Ease of Access applications), so the service allows
+        /// them when it does not; impersonating the caller sends the SAS to the caller's session.
+        /// Mono has neither, and the plain call stays.
+        /// </summary>
+        static void Send(NamedPipeServerStream pipe) {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) { SendSAS(false); return; }
+            using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), policy = machine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System")) {
+                int allowed = policy.GetValue("SoftwareSASGeneration") as int? ?? 0;
+                if ((allowed & 1) == 0) policy.SetValue("SoftwareSASGeneration", allowed | 1, RegistryValueKind.DWord);
+            }
+            pipe.RunAsClient(() => SendSAS(false));
         }
         static string Refuse(string reason) { return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "ok", false }, { "error", reason } }); }
         static async Task Read(Stream stream, byte[] bytes, CancellationToken token) { int offset = 0; while (offset < bytes.Length) { int read = await stream.ReadAsync(bytes, offset, bytes.Length - offset, token); if (read == 0) throw new EndOfStreamException(); offset += read; } }

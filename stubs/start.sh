@@ -12,6 +12,7 @@ if ! up; then
 fi
 sed -i 's#key="SignalingUrl" value="[^"]*"#key="SignalingUrl" value="http://127.0.0.1:5080/"#' "$out/RenviRel Lite.exe.config"
 export MONO_IOMAP=all
-# Mono reports root as SYSTEM and administrator, which would take the machine-install route.
-[ "$(id -u)" = 0 ] && set -- --portable "$@"
+# Mono reports root as SYSTEM and administrator, which would take the machine-install route. The
+# diagnostic command lines that Program.Main takes whole come before that route and keep their form.
+case "$1" in --install-virtual-microphone|--microphone-smoke|--native-secure-desktop-*) ;; *) [ "$(id -u)" = 0 ] && set -- --portable "$@" ;; esac
 exec mono "$out/RenviRel Lite.exe" "$@"

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -67,19 +68,21 @@ namespace RenviRel.Lite.Tests
         }
 
         /// <summary>
-        /// A viewer granted screen, input and microphone only may not chat (the send throws, the
-        /// chat button says why); the host may never send microphone packets, and the viewer's
-        /// are bounded.
+        /// A viewer granted screen, input and microphone only (the host's inventory finds the virtual
+        /// cable at its first answer) may not chat (the send throws, the chat button says why); the
+        /// host may never send microphone packets, and the viewer's are bounded.
         /// </summary>
         [Fact]
         public void ChatOutsideTheGrantAndMicrophoneDirectionAreRefused()
         {
             Session(null, "", (viewer, host, boxes) =>
             {
-                host.OnIncomingRequest += request => { request.RequestedAccess = 1 | 2 | 4 | 16; host.MicrophoneSinkAvailable = true; };
+                host.OnIncomingRequest += request => request.RequestedAccess = 1 | 2 | 4 | 16;
                 SessionDialog approval = null;
                 Assert.True(Support.Pump(() => (approval = Approval()) != null, 60000), "host was not asked");
-                Click(approval, "پذیرش");
+                PropertyInfo cable = typeof(RenviRel.Audio.WindowsMicrophoneDevices).GetProperty("VirtualError", BindingFlags.Static | BindingFlags.NonPublic);
+                RenviRel.Audio.WindowsMicrophoneDevices.Start().Wait(); object missing = cable.GetValue(null); cable.SetValue(null, null);
+                try { Click(approval, "پذیرش"); } finally { cable.SetValue(null, missing); }
                 Assert.True(Open(viewer), viewer.StatusText);
                 var signal = Field<SignalRClient>(viewer, "signal");
                 Assert.Equal(23, signal.Granted);

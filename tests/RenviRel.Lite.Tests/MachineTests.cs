@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -45,6 +46,18 @@ namespace RenviRel.Lite.Tests
             using (Process install = Mono("RenviRel Lite.exe", "--install-virtual-microphone"))
             { Assert.True(install.WaitForExit(60000), "setup hung"); Assert.Equal(0, install.ExitCode); }
         }
+
+        /// <summary>
+        /// The install first removes every firewall rule of its name, and the firewall answers "no rule
+        /// of that name" with 0x80070002, which .NET raises as FileNotFoundException: that ends the removal.
+        /// </summary>
+        [Fact]
+        public void FirewallRemovalEndsWhenNoRuleOfTheNameIsLeft()
+        {
+            MethodInfo remove = typeof(RenviRel.Local.LocalFirewall).GetMethod("Remove", BindingFlags.Static | BindingFlags.NonPublic, null, new[] { typeof(object), typeof(string) }, null);
+            Assert.Equal(2, remove.Invoke(null, new object[] { new Rules { Left = 2 }, "RenviRel Lite" }));
+        }
+        public sealed class Rules { public int Left; public object Item(string name) { if (Left == 0) throw new FileNotFoundException(); return new object(); } public void Remove(string name) { Left--; } }
 
         /// <summary>Host and viewer engines joined through the local TLS tunnel, as the local secure-desktop smoke joins them: frames reach the viewer.</summary>
         [Fact]

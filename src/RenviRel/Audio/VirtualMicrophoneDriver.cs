@@ -11,12 +11,7 @@ namespace RenviRel.Audio {
     /// </summary>
     internal static class VirtualMicrophoneDriver {
         const string Resource = "RenviRel.Lite.microphone-driver.zip";
-        static bool Windows { get { return Environment.OSVersion.Platform == PlatformID.Win32NT; } }
-        /// <summary>
-        /// On Windows the package's installer; elsewhere a shell script, which is what the
-        /// placeholder package built here carries.
-        /// </summary>
-        static string Setup { get { return Windows ? "setup.exe" : "setup.sh"; } }
+        const string Setup = "setup.exe";
 
         /// <summary>
         /// The embedded package, checked: it opens as a zip and its setup reads through whole. A
@@ -81,8 +76,7 @@ namespace RenviRel.Audio {
             string setup = Path.Combine(folder, Setup);
             // Installing a driver needs an administrator: a person is asked to elevate, the
             // machine installer already runs as SYSTEM.
-            var start = Windows ? new ProcessStartInfo(setup, arguments) { UseShellExecute = interactive, Verb = interactive ? "runas" : "", WorkingDirectory = folder }
-                : new ProcessStartInfo("/bin/sh", "\"" + setup + "\" " + arguments) { UseShellExecute = false, WorkingDirectory = folder };
+            var start = new ProcessStartInfo(setup, arguments) { UseShellExecute = interactive, Verb = interactive ? "runas" : "", WorkingDirectory = folder };
             using (Process process = Process.Start(start)) {
                 if (timeout.HasValue && !process.WaitForExit(timeout.Value)) { try { process.Kill(); } catch (InvalidOperationException) { } return -1; }
                 process.WaitForExit(); return process.ExitCode;

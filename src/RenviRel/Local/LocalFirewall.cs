@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace RenviRel.Local {
@@ -39,13 +40,14 @@ namespace RenviRel.Local {
         }
         /// <summary>
         /// Rules.Remove takes one rule of the name per call, and older installs or a user may have
-        /// left several; Item throws once none is left. The bound stops a rule that will not go.
+        /// left several; Item throws once none is left, with 0x80070002, which .NET raises as
+        /// FileNotFoundException. The bound stops a rule that will not go.
         /// </summary>
         static int Remove(object rules, string name) {
             int removed = 0;
             while (removed < 32) {
                 object found;
-                try { found = ((dynamic)rules).Item(name); } catch (COMException) { break; }
+                try { found = ((dynamic)rules).Item(name); } catch (Exception error) when (error is COMException || error is FileNotFoundException) { break; }
                 Release(found); ((dynamic)rules).Remove(name); removed++;
             }
             return removed;
