@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RenviRel.Lite.Tests
 {
-    /// <summary>The jobs of the machine image that run here: the secure attention service, the local smoke bridge, the driver setup, background start.</summary>
+    /// <summary>The jobs of the machine image that run here: the secure attention service, the local smoke bridge, the driver setup, the firewall rule's removal, background start.</summary>
     [Collection("signaling")]
     public class MachineTests
     {
