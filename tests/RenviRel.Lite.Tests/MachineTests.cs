@@ -91,8 +91,7 @@ namespace RenviRel.Lite.Tests
 
         /// <summary>
         /// A background start keeps the dock hidden with only the tray icon until the tray's «نمایش»
-        /// brings it back. The dock runs in Application.Run as Program runs it (Mono ticks the dock's
-        /// timers only in that loop), driven from another thread.
+        /// brings it back.
         /// </summary>
         [Fact]
         public void BackgroundStartStaysInTheTray()
@@ -104,19 +103,13 @@ namespace RenviRel.Lite.Tests
                 var form = new MainForm(true, true);
                 form.SetBackgroundReadyId(Guid.NewGuid().ToString("N"));
                 var menu = SessionTests.Field<NotifyIcon>(form, "tray").ContextMenuStrip.Items;
-                Func<int, bool> shows = ms => SpinWait.SpinUntil(() => { Thread.Sleep(50); return (bool)form.Invoke(new Func<bool>(() => form.Visible)); }, ms);
-                bool hidden = false, back = false;
-                Task.Run(() =>
+                Support.Run(form, dock =>
                 {
-                    hidden = !shows(3000);
-                    form.Invoke(new Action(() => menu[0].PerformClick()));
-                    back = shows(20000);
-                    form.BeginInvoke(new Action(() => menu[1].PerformClick()));
+                    Assert.False(dock.Until(() => form.Visible, 3000), "background start showed the dock");
+                    Assert.True(form.TrayCreated);
+                    dock.Do(() => menu[0].PerformClick());
+                    Assert.True(dock.Until(() => form.Visible), "dock did not come back");
                 });
-                Application.Run(form);
-                Assert.True(hidden, "background start showed the dock");
-                Assert.True(form.TrayCreated);
-                Assert.True(back, "dock did not come back");
             });
         }
     }

@@ -26,17 +26,18 @@ namespace RenviRel.Lite.Tests
                 var form = new MainForm(true, false);
                 string expected;
                 using (var identity = new LiteIdentity()) expected = MainForm.FormatCode(LocalDevice.Create(identity.PublicKeyBase64, null).Code);
-                Control code = null;
-                Assert.True(Support.Pump(() => form.Visible && (code = Find(form, c => Regex.IsMatch(c.Text, @"^\d{3} \d{3} \d{3}$"))) != null), "no device code shown");
-                Assert.Equal(expected, code.Text);
+                Support.Run(form, dock =>
+                {
+                    string code = null;
+                    Assert.True(dock.Until(() => form.Visible && (code = Find(form, c => Regex.IsMatch(c.Text, @"^\d{3} \d{3} \d{3}$"))?.Text) != null), "no device code shown");
+                    Assert.Equal(expected, code);
 
-                ((Button)Find(form, c => c.Text == "›")).PerformClick();
-                Assert.True(Support.Pump(() => !form.Visible), "dock did not collapse");
-                Assert.Contains(Application.OpenForms.OfType<DockOverlay>(), h => h.Visible);
-                form.RestoreDock();
-                Assert.True(Support.Pump(() => form.Visible), "dock did not come back");
-
-                SessionTests.Exit(form);
+                    dock.Do(() => ((Button)Find(form, c => c.Text == "›")).PerformClick());
+                    Assert.True(dock.Until(() => !form.Visible), "dock did not collapse");
+                    Assert.True(dock.Read(() => Application.OpenForms.OfType<DockOverlay>().Any(h => h.Visible)), "no edge handle after the collapse");
+                    dock.Do(form.RestoreDock);
+                    Assert.True(dock.Until(() => form.Visible), "dock did not come back");
+                });
                 Assert.True(Support.Pump(() => form.IsDisposed && Application.OpenForms.Count == 0), "windows left open after exit");
             });
         }

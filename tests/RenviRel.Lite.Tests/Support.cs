@@ -3,8 +3,10 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -50,6 +52,26 @@ namespace RenviRel.Lite.Tests
             ui.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
             Assert.True(done.Wait(TimeSpan.FromMinutes(4)), "STA thread hung");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+        /// <summary>
+        /// Runs the dock in Application.Run, as Program.Main does (a test's own pump can hide what the
+        /// real loop does, such as which timers Mono ticks), while drive steps it from another thread.
+        /// The dock exits when drive returns, and what drive throws is rethrown here.
+        /// </summary>
+        internal static void Run(MainForm dock, Action<Driver> drive)
+        {
+            Exception error = null;
+            Task.Run(() => { try { drive(new Driver(dock)); } catch (Exception e) { error = e; } finally { dock.BeginInvoke(new Action(() => typeof(MainForm).GetMethod("Exit", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(dock, null))); } });
+            Application.Run(dock); Application.DoEvents();
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+        /// <summary>Steps a dock that runs in its own loop: each read and step runs on the dock's thread.</summary>
+        internal sealed class Driver
+        {
+            readonly Form form; internal Driver(Form form) { this.form = form; }
+            internal bool Until(Func<bool> done, int ms = 20000) { return SpinWait.SpinUntil(() => { Thread.Sleep(50); return Read(done); }, ms); }
+            internal T Read<T>(Func<T> value) { return (T)form.Invoke(value); }
+            internal void Do(Action step) { form.Invoke(step); }
         }
         internal static bool Pump(Func<bool> done, int ms = 20000)
         {
