@@ -49,21 +49,23 @@ namespace System.Security.Cryptography.X509Certificates
             using (var output = new MemoryStream())
             {
                 store.Save(output, new char[0], random);
-                byte[] pfx = output.ToArray();
-                try { return new SelfSigned(pfx); }
-                finally { Array.Clear(pfx, 0, pfx.Length); }
+                return new SelfSigned(output.ToArray());
             }
         }
 
         /// <summary>
-        /// Windows exports a PKCS#12 without a password that reads back with none; Mono's leaves
-        /// out the MAC and then cannot read it. An empty password gives what Windows gives.
+        /// Windows exports a PKCS#12 without a password that reads back with none. Mono's own export
+        /// can't stand in: it writes a key number shorter than half the modulus with a leading zero,
+        /// which btls then refuses (one key in about a hundred). So the PKCS#12 built here, with an
+        /// empty password that reads back with none, is what Export gives, and Dispose clears it.
         /// </summary>
         sealed class SelfSigned : X509Certificate2
         {
-            internal SelfSigned(byte[] pfx) : base(pfx, "", X509KeyStorageFlags.Exportable) { }
+            readonly byte[] pfx;
+            internal SelfSigned(byte[] pfx) : base(pfx, "", X509KeyStorageFlags.Exportable) { this.pfx = pfx; }
             public override byte[] Export(X509ContentType contentType)
-            { return contentType == X509ContentType.Pkcs12 ? base.Export(contentType, "") : base.Export(contentType); }
+            { return contentType == X509ContentType.Pkcs12 ? (byte[])pfx.Clone() : base.Export(contentType); }
+            protected override void Dispose(bool disposing) { Array.Clear(pfx, 0, pfx.Length); base.Dispose(disposing); }
         }
     }
 }
