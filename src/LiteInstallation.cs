@@ -76,7 +76,7 @@ namespace RenviRel.Lite {
             Func<string,string> Value=name=>{int at=Array.IndexOf(args,name);return at>=0&&at+1<args.Length?args[at+1]:null;};
             if(Has("/VERIFY"))return Verify();
             // After verifying, returns 40 if the installed EXE is running in any session, since -1
-            // matches all sessions.
+            // matches all sessions; a process whose path this user can't read is not counted.
             if(Has("/SELFTEST")){int verified=Verify();return verified!=0?verified:(InstalledProcessIds(-1).Length==0?0:40);}
             if(Has("--upgrade-close")){int pid;return LiteWindowMessages.CloseInCurrentSession(Int32.TryParse(Value("--origin-pid"),out pid)?pid:0);}
             if(Has("--machine-launch-user"))return IsAdministrator?LaunchUsers():10;
@@ -185,7 +185,7 @@ namespace RenviRel.Lite {
         }
         internal static int[] InstalledProcessIds(int session){
             List<int> ids=new List<int>();
-            foreach(Process p in Process.GetProcessesByName(ProductName))using(p){try{if((session<0 || p.SessionId==session) && !p.HasExited && SamePath(p.MainModule.FileName,InstalledExe))ids.Add(p.Id);}catch(InvalidOperationException){}}
+            foreach(Process p in Process.GetProcessesByName(ProductName))using(p){try{if((session<0 || p.SessionId==session) && !p.HasExited && SamePath(p.MainModule.FileName,InstalledExe))ids.Add(p.Id);}catch(InvalidOperationException){}catch(System.ComponentModel.Win32Exception){}}
             return ids.ToArray();
         }
         static bool CloseExisting(int origin){
@@ -244,7 +244,7 @@ namespace RenviRel.Lite {
                     LiteSecureAttentionService.Install(nativeDeployment.Install);
                     RenviRel.Local.LocalFirewall.Configure(InstalledExe,ProductName,Log);
                     using(RegistryKey hk=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64),machineRun=hk.CreateSubKey(RunKey)){machineRun.SetValue(RunValueName,Quote(InstalledExe)+" --auto-start-session");
-                    using(RegistryKey key=hk.CreateSubKey(UninstallKey)){Dictionary<string,object> values=new Dictionary<string,object>{{"DisplayName",ProductName},{"DisplayVersion",Version.ToString(3)},{"Publisher","RenviRel"},{"InstallLocation",InstallRoot},{"DisplayIcon",InstalledExe},{"UninstallString",Quote(Self)+" --uninstall"},{"QuietUninstallString",Quote(Self)+" --uninstall /VERYSILENT"},{"NoModify",1},{"NoRepair",1},{"EstimatedSize",(int)(new FileInfo(InstalledExe).Length/1024)}};foreach(var i in values){if(i.Value is int)key.SetValue(i.Key,i.Value,RegistryValueKind.DWord);else key.SetValue(i.Key,i.Value);}}}
+                    using(RegistryKey key=hk.CreateSubKey(UninstallKey)){Dictionary<string,object> values=new Dictionary<string,object>{{"DisplayName",ProductName},{"DisplayVersion",Version.ToString(3)},{"Publisher","RenviRel"},{"InstallLocation",InstallRoot},{"DisplayIcon",InstalledExe},{"UninstallString",Quote(InstalledExe)+" --uninstall"},{"QuietUninstallString",Quote(InstalledExe)+" --uninstall /VERYSILENT"},{"NoModify",1},{"NoRepair",1},{"EstimatedSize",(int)(new FileInfo(InstalledExe).Length/1024)}};foreach(var i in values){if(i.Value is int)key.SetValue(i.Key,i.Value,RegistryValueKind.DWord);else key.SetValue(i.Key,i.Value);}}}
                     WriteShortcuts(false);
                     RenviRel.Audio.VirtualMicrophoneDriver.AutomaticInstallation drivers=RenviRel.Audio.VirtualMicrophoneDriver.PrepareAutomatic(Log);
                     try{

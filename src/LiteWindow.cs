@@ -76,6 +76,7 @@ namespace RenviRel.Lite {
 		[DllImport("gdi32.dll")] static extern IntPtr CreateRectRgn(int left,int top,int right,int bottom);
 		[DllImport("user32.dll")] static extern int SetWindowRgn(IntPtr window,IntPtr region,bool redraw);
 		[DllImport("user32.dll",EntryPoint="SetWindowLongPtrW",SetLastError=false)] static extern IntPtr SetWindowLongPtr(IntPtr window,int index,IntPtr value);
+		[DllImport("user32.dll",EntryPoint="SetWindowLongW",SetLastError=false)] static extern IntPtr SetWindowLong(IntPtr window,int index,IntPtr value);
 		readonly Bitmap image;readonly Action clicked;byte alpha=255;
 		Timer compositor;
 		volatile DockOverlay compositorSurface;
@@ -147,7 +148,8 @@ namespace RenviRel.Lite {
 						surface.Location=new Point(start.X+(int)Math.Round((finish.X-start.X)*phase),start.Y);
 						surface.ClipTo(clip);
 						IntPtr window=surface.Handle;
-						if(owner!=IntPtr.Zero)SetWindowLongPtr(window,-8,owner);
+						// 32-bit user32 has no SetWindowLongPtrW; there SetWindowLongW takes the pointer-sized owner.
+						if(owner!=IntPtr.Zero){if(IntPtr.Size==8)SetWindowLongPtr(window,-8,owner);else SetWindowLong(window,-8,owner);}
 						surface.Shown+=delegate{
 							lock(motionGate)
 							{

@@ -305,7 +305,9 @@ namespace RenviRel.Lite
         /// <summary>
         /// Close only hides the window, so the progress controls stay alive for later updates.
         /// </summary>
-        void ShowTransfer(string text) { if(transfer==null||transfer.IsDisposed) { transfer=Window("انتقال فایل",340,238);transferStatus=Label(transfer,text,18,55,304,42);SetupProgress(transfer,109);var close=Button(transfer,"بستن",222,188,100);close.Click+=(s,e)=>transfer.Hide();transfer.Show(WindowOwner);} SetTransfer(text); }
+        void ShowTransfer(string text) { if(transfer==null||transfer.IsDisposed) { transfer=Window("انتقال فایل",340,238);transferStatus=Label(transfer,text,18,55,304,42);SetupProgress(transfer,109);var close=Button(transfer,"بستن",222,188,100);close.Click+=(s,e)=>transfer.Hide();transfer.Show(WindowOwner);}
+            // A window left from an earlier send starts again from nought and is shown again if hidden.
+            else { transferClock.Restart(); transferProgress.Value=0; transferDetails.Text="0%"; transferEta.Text="در حال محاسبهٔ زمان…"; if(!transfer.Visible)transfer.Show(WindowOwner); } SetTransfer(text); }
         void SetTransfer(string text){if(transferStatus!=null&&!transferStatus.IsDisposed)transferStatus.Text=text;}
         internal void ShowChat()
         {

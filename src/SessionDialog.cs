@@ -92,7 +92,7 @@ namespace RenviRel.Lite
         }
         protected override void Dispose(bool disposing)
         {
-            if (disposing) titleFont.Dispose();
+            if (disposing) { titleFont.Dispose(); Font.Dispose(); }
             base.Dispose(disposing);
         }
     }

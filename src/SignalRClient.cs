@@ -1175,7 +1175,7 @@ namespace RenviRel.Lite
             // A single background loop retries the listener every 2 s until dispose, whenever none
             // exists.
             if (Interlocked.Exchange(ref localRetryStarted, 1) == 0)
-                Task.Run(async () => { while (!disposed) { await Task.Delay(2000); if (!disposed && localListener == null) EnableLocalListener(localIdentity); } });
+                Task.Run(async () => { while (!disposed) { await Task.Delay(2000); if (!disposed && localListener == null) EnableLocalListenerAt(localIdentity, port); } });
             if (localListener != null) return;
             try
             {
@@ -1207,7 +1207,7 @@ namespace RenviRel.Lite
         internal async Task StartLocalAt(System.Net.IPAddress address, LiteIdentity localIdentity, Func<string, Task<bool>> confirm, int port)
         {
             identity = localIdentity; viewerOnly = true;
-            cts = new CancellationTokenSource();
+            if (cts == null) cts = new CancellationTokenSource();
             var peer = await RenviRel.Local.LocalPeer.Connect(address, fingerprint =>
                 RenviRel.Local.LocalTrust.Verify(LocalDirectory, address, fingerprint, confirm), cts.Token, port);
             var link = new RenviRel.Local.LocalSession(peer, RenviRel.Local.LocalDevice.Create(identity.PublicKeyBase64, null), false);

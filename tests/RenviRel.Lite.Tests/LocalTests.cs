@@ -15,7 +15,7 @@ namespace RenviRel.Lite.Tests
     {
         static async Task<T> Within<T>(Task<T> task) { Assert.Same(task, await Task.WhenAny(task, Task.Delay(20000))); return await task; }
         /// <summary>Port 9090 may belong to another instance on a shared machine.</summary>
-        static int FreePort() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); return port; }
+        internal static int FreePort() { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); return port; }
 
         /// <summary>
         /// The viewer checks the host's certificate fingerprint, is admitted on approval, chat goes

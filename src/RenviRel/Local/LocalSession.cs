@@ -24,6 +24,7 @@ namespace RenviRel.Local {
         /// generation, so bytes meant for a replaced connection never reach its successor.
         /// </summary>
         private string generation;
+        private Task connected;
         private bool disposed;
         internal int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
         internal LocalNativeTunnel(LocalPeer peer, int hostPort) {
@@ -60,10 +61,11 @@ namespace RenviRel.Local {
         }
         private async Task ConnectHost(string next) {
             TcpClient connection = new TcpClient { NoDelay = true };
-            // The new client is stored before it connects, so Receive may write to it early. A
-            // failed write closes that client.
-            lock (gate) { if (disposed) { connection.Close(); return; } if (native != null) native.Close(); native = connection; generation = next; }
-            try { await connection.ConnectAsync(IPAddress.Loopback, hostPort); await Pump(connection, next); }
+            // The new client is stored before it connects, so Receive may be called early; it
+            // waits for the connect before writing. A failed write closes that client.
+            Task connecting;
+            lock (gate) { if (disposed) { connection.Close(); return; } if (native != null) native.Close(); native = connection; generation = next; connected = connecting = connection.ConnectAsync(IPAddress.Loopback, hostPort); }
+            try { await connecting; await Pump(connection, next); }
             catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException) { connection.Close(); }
         }
         private async Task Pump(TcpClient connection, string current) {
@@ -83,13 +85,13 @@ namespace RenviRel.Local {
             finally { connection.Close(); }
         }
         private async Task Receive(string current, byte[] data) {
-            TcpClient connection;
-            lock (gate) { if (disposed || generation != current) return; connection = native; }
+            TcpClient connection; Task ready;
+            lock (gate) { if (disposed || generation != current) return; connection = native; ready = connected; }
             if (connection == null) return;
             // Serialises writes so chunks from overlapping Receive calls do not interleave on the
             // stream.
             await writes.WaitAsync();
-            try { if (!disposed) await connection.GetStream().WriteAsync(data, 0, data.Length); }
+            try { if (ready != null) await ready; if (!disposed) await connection.GetStream().WriteAsync(data, 0, data.Length); }
             catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException) { connection.Close(); }
             finally { writes.Release(); }
         }
