@@ -56,8 +56,9 @@ namespace System.Security.Cryptography.X509Certificates
         /// <summary>
         /// Windows exports a PKCS#12 without a password that reads back with none. Mono's own export
         /// can't stand in: it writes a key number a byte shorter than usual (d, dP, dQ or qInv) with a
-        /// leading zero, which btls then refuses (one key in about a hundred). So the PKCS#12 built here, with an
-        /// empty password that reads back with none, is what Export gives, and Dispose clears it.
+        /// leading zero, which btls then refuses (one key in about a hundred). So the PKCS#12 built
+        /// here, with an empty password that reads back with none, is what Export gives, and Dispose
+        /// clears it.
         /// </summary>
         sealed class SelfSigned : X509Certificate2
         {
