@@ -225,7 +225,7 @@ namespace RenviRel.Lite
 			var info = FileVersionInfo.GetVersionInfo(path); Version found;
 			// The product name must match exactly, including case. FileVersion is normalized the
 			// same way as the feed version before comparing.
-			if (info.ProductName != "RenviRel Lite" || !TryVersion(info.FileVersion, out found) || found != version)
+			if (info.ProductName != LiteInstallation.ProductName || !TryVersion(info.FileVersion, out found) || found != version)
 				throw new InvalidDataException("Wrong Lite product or release version.");
 		}
 		internal static void Launch(string path)

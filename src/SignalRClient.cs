@@ -13,7 +13,7 @@ namespace RenviRel.Lite
 {
     public sealed class SignalRClient : IDisposable
     {
-        private readonly JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024 };
+        private readonly JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = MaxProtocolMessageLength };
         private const char RecordSeparator = '\u001e';
         private const int MaxProtocolMessageLength = 8 * 1024 * 1024;
         private readonly object serializerGate = new object();
@@ -1167,7 +1167,7 @@ namespace RenviRel.Lite
         internal string LocalFingerprint { get { return localListener?.Fingerprint; } }
         internal string LocalListenerError { get; private set; }
 
-        internal void EnableLocalListener(LiteIdentity localIdentity) => EnableLocalListenerAt(localIdentity, 9090);
+        internal void EnableLocalListener(LiteIdentity localIdentity) => EnableLocalListenerAt(localIdentity, RenviRel.Local.LocalEndpoint.Port);
         internal void EnableLocalListenerAt(LiteIdentity localIdentity, int port)
         {
             identity = localIdentity;
@@ -1203,7 +1203,7 @@ namespace RenviRel.Lite
         }
 
         internal Task StartLocalAsync(System.Net.IPAddress address, LiteIdentity localIdentity, Func<string, Task<bool>> confirm)
-        { return StartLocalAt(address, localIdentity, confirm, 9090); }
+        { return StartLocalAt(address, localIdentity, confirm, RenviRel.Local.LocalEndpoint.Port); }
         internal async Task StartLocalAt(System.Net.IPAddress address, LiteIdentity localIdentity, Func<string, Task<bool>> confirm, int port)
         {
             identity = localIdentity; viewerOnly = true;

@@ -57,7 +57,7 @@ namespace RenviRel.Local
         /// trust runs, since trust may wait on the user. The second must present the same
         /// fingerprint.
         /// </summary>
-        internal static async Task<LocalPeer> Connect(IPAddress address, Func<string, Task<bool>> trust, CancellationToken cancel, int port = 9090)
+        internal static async Task<LocalPeer> Connect(IPAddress address, Func<string, Task<bool>> trust, CancellationToken cancel, int port = LocalEndpoint.Port)
         {
             string first;
             using (LocalPeer probe = await Handshake(address, cancel, port)) first = probe.Fingerprint;
@@ -286,13 +286,13 @@ namespace RenviRel.Local
         internal string Fingerprint { get { return LocalEndpoint.Fingerprint(certificate); } }
         internal int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
-        internal LocalListener(string directory, int port = 9090)
+        internal LocalListener(string directory, int port = LocalEndpoint.Port)
         {
             certificate = LocalEndpoint.LoadCertificate(directory);
             // A dual-mode IPv6 socket also accepts IPv4. It falls back to an IPv4-only listener on
             // those two socket errors.
             try { listener = new TcpListener(IPAddress.IPv6Any, port); listener.Server.DualMode = true; }
-            catch (SocketException exception) when ((int)exception.SocketErrorCode == 10047 || (int)exception.SocketErrorCode == 10043)
+            catch (SocketException exception) when (exception.SocketErrorCode == SocketError.AddressFamilyNotSupported || exception.SocketErrorCode == SocketError.ProtocolNotSupported)
             { listener = new TcpListener(IPAddress.Any, port); }
             try { listener.Server.ExclusiveAddressUse = true; listener.Start(8); }
             catch { listener.Stop(); certificate.Dispose(); throw; }
