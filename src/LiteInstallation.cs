@@ -117,9 +117,8 @@ namespace RenviRel.Lite {
         }
         static int StartSystemOperation(bool uninstall,bool wait){
             if(!IsAdministrator)return 10;try{
-                SecureDirectory(Path.GetDirectoryName(StageRoot));SecureDirectory(StageRoot);string root=StageRoot,staged,task,arguments;
-                string operation=Guid.NewGuid().ToString("N");
-                string stage=Path.Combine(root,operation);SecureDirectory(stage);
+                SecureDirectory(Path.GetDirectoryName(StageRoot));SecureDirectory(StageRoot);string staged,task,arguments;
+                string stage=Path.Combine(StageRoot,Guid.NewGuid().ToString("N"));SecureDirectory(stage);
                 // Copy with overwrite false into a freshly created GUID folder. The hash and
                 // version are then compared, so the SYSTEM task only runs a byte-identical image
                 // of this build; otherwise it returns 16.

@@ -15,8 +15,7 @@ namespace RenviRel.Lite
 		internal static async Task Run(string folder, bool localRoute = false)
 		{
 			Directory.CreateDirectory(folder = Path.GetFullPath(folder));
-			var session = Guid.NewGuid();
-			using (var host = new NativeEngineClient(session.ToString("N")))
+			using (var host = new NativeEngineClient(Guid.NewGuid().ToString("N")))
 			using (var viewer = new NativeEngineClient(Guid.NewGuid().ToString("N")))
 			using (var local = localRoute ? await LiteLocalSmokeBridge.Create(folder).ConfigureAwait(false) : null)
 			{

@@ -48,8 +48,8 @@ namespace RenviRel.Lite {
             // One scale fits both the combined width and the tallest display, so monitors keep
             // their relative sizes. For example, two 1920×1080 displays on a 1920×600 canvas give
             // min(0.5, 0.556) = 0.5, producing 960×540 tiles placed 30 pixels down.
-            double scale = Math.Min((double)canvas.Width / totalWidth,
-                (double)canvas.Height / maxHeight);
+            double scale = Math.Min(canvas.Width / totalWidth,
+                canvas.Height / maxHeight);
             double left = canvas.X + (canvas.Width - totalWidth * scale) / 2.0;
             foreach (var d in displays) {
                 // Each tile's width comes from the rounded running edges, so neighbouring tiles

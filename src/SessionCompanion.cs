@@ -21,7 +21,7 @@ namespace RenviRel.Lite
         internal event Action RatesChanged; readonly Form owner; readonly SignalRClient signal; readonly NativeEngineClient engine; readonly FontFamily family; readonly Func<bool> dark; readonly SessionFileInbox inbox = new SessionFileInbox();
         TaskCompletionSource<Dictionary<string, object>> decision; TaskCompletionSource<string> ack; Guid decisionId, session;
         readonly object pendingGate = new object(); readonly SemaphoreSlim receiveGate = new SemaphoreSlim(1, 1);
-        bool sending, offering, disposed; Form WindowOwner { get { return owner.TopLevel ? (Form)owner : owner.TopLevelControl as Form; } }  Form chat, transfer, incomingDialog, details; readonly List<Form> windows = new List<Form>();
+        bool sending, offering, disposed; Form WindowOwner { get { return owner.TopLevel ? owner : owner.TopLevelControl as Form; } }  Form chat, transfer, incomingDialog, details; readonly List<Form> windows = new List<Form>();
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SHGetFileInfo(string path, uint attributes, ref ShellFileInfo info, uint size, uint flags);
         [DllImport("user32.dll")] static extern bool DestroyIcon(IntPtr icon);
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] struct ShellFileInfo { internal IntPtr Icon; internal int Index; internal uint Attributes; [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] internal string Name; [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)] internal string Type; }

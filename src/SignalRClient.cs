@@ -344,9 +344,7 @@ namespace RenviRel.Lite
 
             try
             {
-                string json = Serialize(msg) + RecordSeparator;
-                byte[] bytes = Encoding.UTF8.GetBytes(json);
-                await SafeSocketSendAsync(bytes);
+                await SafeSocketSendAsync(Encoding.UTF8.GetBytes(Serialize(msg) + RecordSeparator));
                 await AwaitWithTimeout(tcs.Task, TimeSpan.FromSeconds(15), cts.Token);
                 return await tcs.Task;
             }
@@ -373,9 +371,7 @@ namespace RenviRel.Lite
                 ["target"] = target,
                 ["arguments"] = args ?? new object[0]
             };
-            string json = Serialize(msg) + RecordSeparator;
-            byte[] bytes = Encoding.UTF8.GetBytes(json);
-            await SafeSocketSendAsync(bytes);
+            await SafeSocketSendAsync(Encoding.UTF8.GetBytes(Serialize(msg) + RecordSeparator));
         }
 
         public async Task<Guid> RequestConnectionAsync(string targetCode, bool passwordAttempt = false)
@@ -750,8 +746,7 @@ namespace RenviRel.Lite
 
         public Task SendJsonPacketAsync(string kind, object data)
         {
-            string json = Serialize(data);
-            return SendPacketAsync(kind, Encoding.UTF8.GetBytes(json));
+            return SendPacketAsync(kind, Encoding.UTF8.GetBytes(Serialize(data)));
         }
 
         /// <summary>
@@ -1120,8 +1115,7 @@ namespace RenviRel.Lite
 
         private async Task PingLoopAsync(ClientWebSocket socket, CancellationToken token)
         {
-            string pingStr = $"{{\"type\":6}}{RecordSeparator}";
-            byte[] pingBytes = Encoding.UTF8.GetBytes(pingStr);
+            byte[] pingBytes = Encoding.UTF8.GetBytes($"{{\"type\":6}}{RecordSeparator}");
             int failures = 0;
 
             // The loop stops once a reconnect has replaced ws.

@@ -32,7 +32,7 @@ namespace RenviRel.Local {
             this.hostPort = hostPort;
             if (hostPort < 0 || hostPort > 65535) throw new ArgumentOutOfRangeException("hostPort");
             peer.NativeData = Receive;
-            if (hostPort == 0) { listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(1); Task.Run(new Func<Task>(Accept)); }
+            if (hostPort == 0) { listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(1); Task.Run(Accept); }
         }
         private async Task Accept() {
             try {
@@ -212,7 +212,7 @@ namespace RenviRel.Local {
         internal LocalSession(LocalPeer peer, LocalDevice device, bool host) {
             this.peer = peer; this.device = device; this.host = host;
             peer.Request = OnRequest; peer.Event += OnEvent; peer.Closed += OnClosed;
-            Task.Run(new Func<Task>(Lifetime));
+            Task.Run(Lifetime);
         }
         internal void Start() { peer.Start(); }
         /// <summary>
