@@ -1,17 +1,10 @@
-using Microsoft.Win32;
-using NAudio.CoreAudioApi;
 using System;
-using System.ComponentModel;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Drawing.Imaging;
-using System.Media;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.ServiceProcess;
 using System.Windows.Forms;
 
 namespace RenviRel.Lite
