@@ -44,13 +44,13 @@ namespace RenviRel.Lite
 		{
 			// The DPI scale never goes below 1.
 			float system=Math.Max(1,dpi/96f);
-			float bar=Math.Min(monitor.Width,monitor.Height)/1080f;
+			float monitorScale=Math.Min(monitor.Width,monitor.Height)/1080f;
 			float fitX=(workingArea.Width-16)/310f;
 			float fitY=(workingArea.Height-16)/620f;
 			// Takes the larger of the DPI and monitor-size scales, capped so a 310x620 panel plus
 			// 16 px fits, and never below 0.65. For 3840x2160 at 96 dpi with a 2100 px high work
 			// area: max(1,2)=2, the fit is 3.36, so the result is 2.
-			return Math.Max(.65f,Math.Min(Math.Max(system,bar),Math.Min(fitX,fitY)));
+			return Math.Max(.65f,Math.Min(Math.Max(system,monitorScale),Math.Min(fitX,fitY)));
 		}
 		internal static float ForScreen(Screen screen)
 		{

@@ -150,10 +150,10 @@ namespace RenviRel.Lite {
                 // A 5-minute execution limit, longer than the 3-minute poll below.
                 d.Settings.ExecutionTimeLimit="PT5M";
                 action=d.Actions.Create(0);
-                dynamic ex=action;
-                ex.Path=executable;
-                ex.Arguments=arguments;
-                ex.WorkingDirectory=Path.GetDirectoryName(executable);
+                dynamic exec=action;
+                exec.Path=executable;
+                exec.Arguments=arguments;
+                exec.WorkingDirectory=Path.GetDirectoryName(executable);
                 registered=((dynamic)root).RegisterTaskDefinition(name,definition,TaskCreate,sid??"SYSTEM",null,sid==null?TaskLogonServiceAccount:TaskLogonInteractiveToken,null);
                 // RunEx with the session flag starts the task inside the given user session.
                 running=sid!=null?((dynamic)registered).RunEx(null,TaskRunUseSessionId,session,null):((dynamic)registered).Run(null);

@@ -210,7 +210,7 @@ namespace RenviRel.Lite
 			// Exactly 64 hex digits in either case. The comparison in ValidatePackage ignores
 			// case.
 			if (string.IsNullOrEmpty(hash) || hash.Length != 64) throw new InvalidDataException("Invalid update SHA256.");
-			foreach (char found in hash) if (!Uri.IsHexDigit(found)) throw new InvalidDataException("Invalid update SHA256.");
+			foreach (char c in hash) if (!Uri.IsHexDigit(c)) throw new InvalidDataException("Invalid update SHA256.");
 		}
 		internal static void ValidatePackage(string path, Version version, string expectedHash)
 		{

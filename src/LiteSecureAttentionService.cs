@@ -82,7 +82,7 @@ namespace RenviRel.Lite
 				{
 					// Only "does not exist" (1060) leads to creation. Any other open failure is
 					// thrown.
-					int open = Marshal.GetLastWin32Error(); if (open != 1060) throw new System.ComponentModel.Win32Exception(open);
+					int error = Marshal.GetLastWin32Error(); if (error != 1060) throw new System.ComponentModel.Win32Exception(error);
 					service = CreateService(manager, Name, "RenviRel Lite Secure Attention", SERVICE_ALL_ACCESS,
 						SERVICE_WIN32_OWN_PROCESS, SERVICE_AUTO_START, 1, "\"" + PathName + "\"", null, IntPtr.Zero, null, "LocalSystem", null);
 				}

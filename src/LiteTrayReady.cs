@@ -12,12 +12,12 @@ namespace RenviRel.Lite
 		/// </summary>
 		private static EventWaitHandle ready;
 
-		internal static void Signal(string id, bool created)
+		internal static void Signal(string id, bool trayCreated)
 		{
 			Guid parsed;
-			// Only a created instance with a 32-hex-digit id signals, which keeps the event name
-			// well-formed.
-			if (!created || !Guid.TryParseExact(id, "N", out parsed)) return;
+			// Only a dock whose tray icon was created, with a 32-hex-digit id, signals, which keeps
+			// the event name well-formed.
+			if (!trayCreated || !Guid.TryParseExact(id, "N", out parsed)) return;
 			try
 			{
 				var security = new EventWaitHandleSecurity();

@@ -43,8 +43,8 @@ namespace RenviRel.Lite {
             // Names are compared case-insensitively in the current culture. Equal names fall back
             // to the code, which gives a deterministic order.
             devices.Sort((a, b) => {
-                int hostname = StringComparer.CurrentCultureIgnoreCase.Compare(a.Hostname, b.Hostname);
-                return hostname != 0 ? hostname : StringComparer.Ordinal.Compare(a.Code, b.Code);
+                int byName = StringComparer.CurrentCultureIgnoreCase.Compare(a.Hostname, b.Hostname);
+                return byName != 0 ? byName : StringComparer.Ordinal.Compare(a.Code, b.Code);
             });
             return devices;
         }

@@ -20,11 +20,11 @@ namespace RenviRel.Lite {
         internal static string Normalize(string value) {
             var digits = new StringBuilder();
             // Each array lists zero to nine in order, so the array index is the digit value.
-            char[] legacyDigits = { '۰', '۱', '۲', '۳', '۴', '۵', '۶', '۷', '۸', '۹' };
+            char[] persianDigits = { '۰', '۱', '۲', '۳', '۴', '۵', '۶', '۷', '۸', '۹' };
             char[] arabicDigits = { '٠', '١', '٢', '٣', '٤', '٥', '٦', '٧', '٨', '٩' };
             foreach (char ch in (value ?? "")) {
                 if (ch >= '0' && ch <= '9') digits.Append(ch);
-                else if (Array.IndexOf(legacyDigits, ch) >= 0) digits.Append((char)('0' + Array.IndexOf(legacyDigits, ch)));
+                else if (Array.IndexOf(persianDigits, ch) >= 0) digits.Append((char)('0' + Array.IndexOf(persianDigits, ch)));
                 else if (Array.IndexOf(arabicDigits, ch) >= 0) digits.Append((char)('0' + Array.IndexOf(arabicDigits, ch)));
                 else return null;
             }

@@ -188,11 +188,11 @@ namespace RenviRel.Lite
         private bool Ask(string prompt)
         {
             using (var dialog = new SessionDialog("اتصال مستقیم · " + PeerCode, Workspace?.Icon, family, scale, () => themeDark) { ClientSize = new Size(P(400), P(300)), StartPosition = FormStartPosition.CenterScreen })
-            using (var text = new Font(family, 13f * scale, FontStyle.Regular, GraphicsUnit.Pixel))
+            using (var textFont = new Font(family, 13f * scale, FontStyle.Regular, GraphicsUnit.Pixel))
             {
-                var label = new Label { Text = prompt, Font = text, ForeColor = dialog.ForeColor, RightToLeft = RightToLeft.Yes, Bounds = new Rectangle(P(18), P(12), P(364), P(170)) };
-                var yes = new ConnectionPasswordButton(() => themeDark, () => scale) { Text = "بله، وصل شو", Font = text, DialogResult = DialogResult.Yes, Bounds = new Rectangle(P(214), P(196), P(168), P(36)) };
-                var no = new ConnectionPasswordButton(() => themeDark, () => scale) { Text = "خیر", Font = text, DialogResult = DialogResult.No, Bounds = new Rectangle(P(18), P(196), P(168), P(36)) };
+                var label = new Label { Text = prompt, Font = textFont, ForeColor = dialog.ForeColor, RightToLeft = RightToLeft.Yes, Bounds = new Rectangle(P(18), P(12), P(364), P(170)) };
+                var yes = new ConnectionPasswordButton(() => themeDark, () => scale) { Text = "بله، وصل شو", Font = textFont, DialogResult = DialogResult.Yes, Bounds = new Rectangle(P(214), P(196), P(168), P(36)) };
+                var no = new ConnectionPasswordButton(() => themeDark, () => scale) { Text = "خیر", Font = textFont, DialogResult = DialogResult.No, Bounds = new Rectangle(P(18), P(196), P(168), P(36)) };
                 dialog.Body.Controls.AddRange(new Control[] { label, yes, no }); dialog.CancelButton = no;
                 return dialog.ShowDialog(TopWindow) == DialogResult.Yes;
             }
@@ -377,9 +377,9 @@ namespace RenviRel.Lite
                 // The code is drawn on its own, left to right: inside right-to-left text the
                 // digit groups of "123 456 789" would come out in reverse order.
                 Color muted = dark ? Color.FromArgb(172, 189, 209) : Color.FromArgb(97, 117, 138);
-                int right = Item(Labels.Length - 1).Left - 10, peer = (int)Math.Ceiling(g.MeasureString(owner.PeerCode, owner.font).Width) + 4;
-                DockText.Draw(g, owner.PeerCode, owner.font, Rectangle.FromLTRB(Math.Max(10, right - peer), 0, right, 39), muted, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
-                DockText.Draw(g, owner.StatusText, owner.font, Rectangle.FromLTRB(10, 0, right - peer - 12, 39), muted,
+                int right = Item(Labels.Length - 1).Left - 10, peerWidth = (int)Math.Ceiling(g.MeasureString(owner.PeerCode, owner.font).Width) + 4;
+                DockText.Draw(g, owner.PeerCode, owner.font, Rectangle.FromLTRB(Math.Max(10, right - peerWidth), 0, right, 39), muted, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+                DockText.Draw(g, owner.StatusText, owner.font, Rectangle.FromLTRB(10, 0, right - peerWidth - 12, 39), muted,
                     TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.RightToLeft);
             }
             protected override void OnMouseMove(MouseEventArgs e)

@@ -55,7 +55,7 @@ namespace RenviRel.Lite
             lastSample = bandwidthClock.ElapsedMilliseconds;
             meter.Start();
         }
-        internal static string Rate(double bytes) { return bytes >= 1048576 ? (bytes / 1048576).ToString("0.0", CultureInfo.InvariantCulture) + " MB/s" : (bytes / 1024).ToString("0.0", CultureInfo.InvariantCulture) + " KB/s"; }
+        internal static string Rate(double bytesPerSecond) { return bytesPerSecond >= 1048576 ? (bytesPerSecond / 1048576).ToString("0.0", CultureInfo.InvariantCulture) + " MB/s" : (bytesPerSecond / 1024).ToString("0.0", CultureInfo.InvariantCulture) + " KB/s"; }
         /// <summary>
         /// Negative deltas count as zero, and traffic outside an active session is not counted.
         /// </summary>
@@ -94,7 +94,7 @@ namespace RenviRel.Lite
             if (kind == "chat" && Allowed(256)) { string text = System.Text.Encoding.UTF8.GetString(bytes); if (text.StartsWith("{\"v\":2", StringComparison.Ordinal)) try { text = Parse(bytes)["text"].ToString(); } catch { } if (text.Length == 0 || text.Length > 2000) return; UI(() => { if (signal.CurrentSessionId != id) return; ShowChat(); AddMessage(text, false); }); return; }
             // A decision is used only when its Id matches the current decisionId, so replies to
             // earlier or unknown offers are ignored.
-            if (kind == "file-decision" && Allowed(64)) try { var data = Parse(bytes); lock (pendingGate) { Guid received; if (Guid.TryParse(Value(data, "Id"), out received) && received == decisionId) decision?.TrySetResult(data); } } catch { }
+            if (kind == "file-decision" && Allowed(64)) try { var data = Parse(bytes); lock (pendingGate) { Guid replyId; if (Guid.TryParse(Value(data, "Id"), out replyId) && replyId == decisionId) decision?.TrySetResult(data); } } catch { }
             else if (kind == "fileerror" && Allowed(64)) lock (pendingGate) ack?.TrySetException(new IOException(Encoding.UTF8.GetString(bytes)));
             else if (kind == "filesack" && Allowed(64)) lock (pendingGate) ack?.TrySetResult(Encoding.UTF8.GetString(bytes));
             else if (kind == "filecancel") { inbox.Dispose(); UI(() => SetTransfer("انتقال لغو شد.")); }
@@ -233,7 +233,7 @@ namespace RenviRel.Lite
                         await Send(id,"files",new {Name=destination,Offset=offset,Total=total,Data=Convert.ToBase64String(chunk),Last=offset+read==total});
                         // Any ack text other than "ok" is the receiver's error message. Offset
                         // advances only after an acknowledged chunk.
-                        var response2=await Deadline(pendingAck.Task,30000); if(response2!="ok")throw new IOException(response2); offset+=read; UpdateProgress(offset,total);
+                        var reply=await Deadline(pendingAck.Task,30000); if(reply!="ok")throw new IOException(reply); offset+=read; UpdateProgress(offset,total);
                     } while(offset<total);
                     transfer?.Close(); transfer=null;
                 }

@@ -185,7 +185,7 @@ namespace RenviRel.Lite
         private sealed class TabStrip : Control
         {
             private readonly SessionWorkspace owner;
-            private readonly Font label;
+            private readonly Font labelFont;
             private int start;
             /// <summary>
             /// Tabs that fit at 185 logical pixels each, after 68 are reserved for the arrows. For
@@ -195,7 +195,7 @@ namespace RenviRel.Lite
             private readonly List<Tuple<Rectangle, Rectangle, RemoteViewerForm>> hits = new List<Tuple<Rectangle, Rectangle, RemoteViewerForm>>();
             internal TabStrip(SessionWorkspace owner, FontFamily family)
             {
-                this.owner = owner; label = new Font(family, 10F, FontStyle.Regular, GraphicsUnit.Pixel);
+                this.owner = owner; labelFont = new Font(family, 10F, FontStyle.Regular, GraphicsUnit.Pixel);
                 TabStop = false;
                 SetStyle(ControlStyles.Selectable, false);
                 SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
@@ -230,14 +230,14 @@ namespace RenviRel.Lite
                     { g.DrawLine(p, close.Left + 8, close.Top + 8, close.Right - 8, close.Bottom - 8); g.DrawLine(p, close.Left + 8, close.Bottom - 8, close.Right - 8, close.Top + 8); }
                     using (SolidBrush status = new SolidBrush(viewer.SessionOpen ? Color.FromArgb(16, 185, 129) : Color.FromArgb(228, 91, 99)))
                         g.FillEllipse(status, rect.Right - 13, 16, 5, 5);
-                    DockText.Draw(g, viewer.PeerCode, label, new Rectangle(rect.Left + 31, rect.Top, rect.Width - 52, rect.Height),
+                    DockText.Draw(g, viewer.PeerCode, labelFont, new Rectangle(rect.Left + 31, rect.Top, rect.Width - 52, rect.Height),
                         owner.dark ? Color.FromArgb(231, 239, 248) : Color.FromArgb(30, 41, 59), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
                     hits.Add(Tuple.Create(rect, close, viewer));
                 }
                 if (owner.viewers.Count > Capacity)
                 {
-                    DockText.Draw(g, "‹", label, new Rectangle(4, 4, 26, 30), Color.FromArgb(2, 132, 199), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-                    DockText.Draw(g, "›", label, new Rectangle(32, 4, 26, 30), Color.FromArgb(2, 132, 199), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    DockText.Draw(g, "‹", labelFont, new Rectangle(4, 4, 26, 30), Color.FromArgb(2, 132, 199), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    DockText.Draw(g, "›", labelFont, new Rectangle(32, 4, 26, 30), Color.FromArgb(2, 132, 199), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
             }
             protected override void OnMouseDown(MouseEventArgs e)
@@ -265,7 +265,7 @@ namespace RenviRel.Lite
             {
                 base.OnMouseMove(e); Cursor = DpiCursors.Get(Cursors.Hand, owner.UiScale, DockScaling.WindowDpi(owner.Handle));
             }
-            protected override void Dispose(bool disposing) { if (disposing) label.Dispose(); base.Dispose(disposing); }
+            protected override void Dispose(bool disposing) { if (disposing) labelFont.Dispose(); base.Dispose(disposing); }
         }
     }
 }

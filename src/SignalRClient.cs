@@ -873,25 +873,25 @@ namespace RenviRel.Lite
         {
             try
             {
-                Dictionary<string, object> obj = DeserializeDictionary(json);
-                if (obj == null) return;
+                Dictionary<string, object> message = DeserializeDictionary(json);
+                if (message == null) return;
                 // Until the handshake completes, every record is treated as the handshake reply. A
                 // reply with "error" rejects it, and one with no "type" (the empty object) accepts
                 // it.
                 if (handshakeReady != null && !handshakeReady.Task.IsCompleted)
                 {
-                    if (obj.ContainsKey("error")) handshakeReady.TrySetException(new IOException("SignalR handshake rejected: " + obj["error"]));
-                    else if (!obj.ContainsKey("type")) handshakeReady.TrySetResult(null);
+                    if (message.ContainsKey("error")) handshakeReady.TrySetException(new IOException("SignalR handshake rejected: " + message["error"]));
+                    else if (!message.ContainsKey("type")) handshakeReady.TrySetResult(null);
                     return;
                 }
-                if (!obj.ContainsKey("type")) return;
+                if (!message.ContainsKey("type")) return;
 
                 // Type 3 is an invocation completion and type 1 is a server-to-client call.
                 // Anything else, such as ping 6, is ignored.
-                int type = Convert.ToInt32(obj["type"]);
-                if (type == 3 && obj.ContainsKey("invocationId"))
+                int type = Convert.ToInt32(message["type"]);
+                if (type == 3 && message.ContainsKey("invocationId"))
                 {
-                    string invId = obj["invocationId"].ToString();
+                    string invId = message["invocationId"].ToString();
                     TaskCompletionSource<object> tcs;
                     lock (pendingLock)
                     {
@@ -900,20 +900,20 @@ namespace RenviRel.Lite
                     }
                     if (tcs != null)
                     {
-                        if (obj.ContainsKey("error") && obj["error"] != null)
-                            tcs.TrySetException(new Exception(obj["error"].ToString()));
+                        if (message.ContainsKey("error") && message["error"] != null)
+                            tcs.TrySetException(new Exception(message["error"].ToString()));
                         else
-                            tcs.TrySetResult(obj.ContainsKey("result") ? obj["result"] : null);
+                            tcs.TrySetResult(message.ContainsKey("result") ? message["result"] : null);
                     }
                 }
-                else if (type == 1 && obj.ContainsKey("target"))
+                else if (type == 1 && message.ContainsKey("target"))
                 {
-                    string target = obj["target"].ToString();
+                    string target = message["target"].ToString();
                     object[] args = null;
-                    if (obj.ContainsKey("arguments"))
+                    if (message.ContainsKey("arguments"))
                     {
-                        if (obj["arguments"] is object[] objArr) args = objArr;
-                        else if (obj["arguments"] is System.Collections.ArrayList objList) args = objList.ToArray();
+                        if (message["arguments"] is object[] array) args = array;
+                        else if (message["arguments"] is System.Collections.ArrayList list) args = list.ToArray();
                     }
                     // While a local peer session is active, events from the server are ignored.
                     if (!IsLocal) HandleServerEvent(target, args);
@@ -1032,10 +1032,10 @@ namespace RenviRel.Lite
                             && (PacketPermission(kind) == 0 || (viewerGranted & PacketPermission(kind)) == 0)) return;
                         long seq = Convert.ToInt64(Field(dict, "sequence", "Sequence"), System.Globalization.CultureInfo.InvariantCulture);
                         byte[] nonce = Convert.FromBase64String(Field(dict, "nonce", "Nonce") ?? "");
-                        byte[] cipher = Convert.FromBase64String(Field(dict, "ciphertext", "Ciphertext") ?? "");
+                        byte[] ciphertext = Convert.FromBase64String(Field(dict, "ciphertext", "Ciphertext") ?? "");
                         byte[] tagBytes = Convert.FromBase64String(Field(dict, "tag", "Tag") ?? "");
                         // The size cap is applied before any decryption work.
-                        if (cipher.Length > 1500000) throw new CryptographicException("Packet exceeds server limit.");
+                        if (ciphertext.Length > 1500000) throw new CryptographicException("Packet exceeds server limit.");
                         byte[] content;
                         IncomingRequest passwordRequest = null;
                         lock (sessionGate)
@@ -1049,13 +1049,13 @@ namespace RenviRel.Lite
                             bool passwordChallengeResponse = kind == "password" && !activeSession && passwordChallengeIssued && !passwordReceived
                                 && pendingIncoming?.SessionId == session;
                             bool acknowledgedHostReply = !activeSession && isHostMode && approvingHostSessionId == session
-                                && pendingIncoming?.SessionId == session && kind == "preferences" && cipher.Length <= 2048;
+                                && pendingIncoming?.SessionId == session && kind == "preferences" && ciphertext.Length <= 2048;
                             if ((!activeSession && !passwordChallengeResponse && !acknowledgedHostReply)
                                 || (activeSession && kind == "password")) return;
                             // This matches the sender's 1024-byte plaintext limit in
                             // SendEncryptedPasswordAsync.
-                            if (passwordChallengeResponse && cipher.Length > 1024) throw new CryptographicException("Password packet too large.");
-                            content = currentCipher.Decrypt(session, seq, kind, nonce, cipher, tagBytes);
+                            if (passwordChallengeResponse && ciphertext.Length > 1024) throw new CryptographicException("Password packet too large.");
+                            content = currentCipher.Decrypt(session, seq, kind, nonce, ciphertext, tagBytes);
                             // passwordReceived makes the challenge reply one-shot.
                             if (passwordChallengeResponse) { passwordReceived = true; passwordRequest = pendingIncoming; }
                             else if (isHostMode && kind == "preferences" && deferHostPreferences && content.Length <= 2048)

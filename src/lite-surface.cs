@@ -197,7 +197,7 @@ namespace RenviRel.Lite
         [DllImport("user32.dll")]
         private static extern int GetSystemMetricsForDpi(int metric, uint dpi);
         [DllImport("gdi32.dll", EntryPoint = "GetObjectW")]
-        private static extern int GetObject(IntPtr image, int length, out BitmapInfo bitmap);
+        private static extern int GetObject(IntPtr image, int length, out NativeBitmap bitmap);
         [DllImport("gdi32.dll")]
         private static extern bool DeleteObject(IntPtr image);
 
@@ -258,7 +258,7 @@ namespace RenviRel.Lite
                 // GetIconInfo hands back bitmaps that belong to the caller, so both are deleted on
                 // every path.
                 if (GetObject(info.Color != IntPtr.Zero ? info.Color : info.Mask,
-                              Marshal.SizeOf(typeof(BitmapInfo)), out BitmapInfo bitmap) == 0)
+                              Marshal.SizeOf(typeof(NativeBitmap)), out NativeBitmap bitmap) == 0)
                     return new Size(32, 32);
                 // A cursor without a colour bitmap keeps both of its masks stacked in one bitmap,
                 // so its height is halved: a 32x64 mask is a 32x32 cursor.
@@ -298,7 +298,7 @@ namespace RenviRel.Lite
         /// Field order follows the native Win32 structure layout that the marshaller fills, so it
         /// must not change.
         /// </summary>
-        private struct BitmapInfo { internal int Type, Width, Height, WidthBytes;
+        private struct NativeBitmap { internal int Type, Width, Height, WidthBytes;
             internal ushort Planes, Bits; internal IntPtr Pixels; }
         private struct IconInfo { internal int IsIcon; internal uint X, Y;
             internal IntPtr Mask, Color; }
@@ -318,10 +318,10 @@ namespace RenviRel.Lite
                                               Func<bool> dark, string name)
         {
             // Design pixels are turned into scaled pixels here: at scale 1.5, 330 becomes 495.
-            int vm(float value) => (int)Math.Round(value * scale);
+            int P(float value) => (int)Math.Round(value * scale);
             SessionDialog dialog = new SessionDialog("نام دستگاه", icon, family, scale, dark)
             {
-                ClientSize = new Size(vm(330), vm(210)),
+                ClientSize = new Size(P(330), P(210)),
                 StartPosition = FormStartPosition.CenterParent
             };
             // The font size is in pixels and already scaled. Controls do not own the font, so it
@@ -334,15 +334,15 @@ namespace RenviRel.Lite
             ConnectionPasswordHint prompt = new ConnectionPasswordHint
             {
                 Text = "این دستگاه را با چه نامی ذخیره کنیم؟", Font = font, ForeColor = text,
-                Bounds = new Rectangle(vm(18), vm(12), vm(294), vm(26)),
+                Bounds = new Rectangle(P(18), P(12), P(294), P(26)),
                 RightToLeft = RightToLeft.Yes
             };
-            Panel field = new Panel { Bounds = new Rectangle(vm(18), vm(47), vm(294), vm(40)) };
+            Panel field = new Panel { Bounds = new Rectangle(P(18), P(47), P(294), P(40)) };
             TextBox input = new TextBox { Name = "favoriteName", Text = name ?? "", MaxLength = 40, Font = font,
                  BorderStyle = BorderStyle.None, RightToLeft = RightToLeft.Yes, ForeColor = text,
                  BackColor = dark() ? Color.FromArgb(13, 24, 41) : Color.FromArgb(244, 248, 252) };
-            input.SetBounds(vm(12), Math.Max(vm(7), (field.Height - input.PreferredHeight) / 2),
-                field.Width - vm(24), input.PreferredHeight);
+            input.SetBounds(P(12), Math.Max(P(7), (field.Height - input.PreferredHeight) / 2),
+                field.Width - P(24), input.PreferredHeight);
             field.Paint += (s, e) =>
             {
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -356,9 +356,9 @@ namespace RenviRel.Lite
             field.Controls.Add(input);
             // Reading dialog.Handle creates the window so that its DPI can be asked for.
             ConnectionPasswordButton save = new ConnectionPasswordButton(dark, () => scale) { Text = "ذخیره", Font = font,
-                Bounds = new Rectangle(vm(174), vm(108), vm(138), vm(36)), Cursor = DpiCursors.Get(Cursors.Hand, scale, DockScaling.WindowDpi(dialog.Handle)) };
+                Bounds = new Rectangle(P(174), P(108), P(138), P(36)), Cursor = DpiCursors.Get(Cursors.Hand, scale, DockScaling.WindowDpi(dialog.Handle)) };
             ConnectionPasswordButton cancel = new ConnectionPasswordButton(dark, () => scale) { Text = "انصراف", Font = font,
-                Bounds = new Rectangle(vm(18), vm(108), vm(138), vm(36)), DialogResult = DialogResult.Cancel,
+                Bounds = new Rectangle(P(18), P(108), P(138), P(36)), DialogResult = DialogResult.Cancel,
                 Cursor = save.Cursor };
             input.TextChanged += (s, e) => save.Enabled = RecentItem.CleanName(input.Text).Length > 0;
             save.Enabled = RecentItem.CleanName(input.Text).Length > 0;

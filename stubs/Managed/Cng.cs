@@ -24,7 +24,7 @@ namespace System.Security.Cryptography
         /// <summary>Only ephemeral keys (a null name): the callers keep the private blob themselves.</summary>
         public static CngKey Create(CngAlgorithm algorithm, string keyName, CngKeyCreationParameters creationParameters)
         {
-            Kind(algorithm);
+            IsEcdsa(algorithm);
             if (keyName != null) throw new PlatformNotSupportedException("Named CNG keys are not kept here.");
             var generator = new ECKeyPairGenerator(); generator.Init(new ECKeyGenerationParameters(P256, new SecureRandom()));
             var pair = generator.GenerateKeyPair();
@@ -67,7 +67,7 @@ namespace System.Security.Cryptography
             if (!whole && format != CngKeyBlobFormat.EccPublicBlob) throw new NotSupportedException("Unsupported key blob format: " + format);
             if (whole && !exportable) throw new CryptographicException("The private key is not exportable.");
             var blob = new byte[whole ? 104 : 72];
-            blob[0] = (byte)'E'; blob[1] = (byte)'C'; blob[2] = (byte)(Kind(Algorithm) ? 'S' : 'K'); blob[3] = (byte)(whole ? '2' : '1'); blob[4] = 32;
+            blob[0] = (byte)'E'; blob[1] = (byte)'C'; blob[2] = (byte)(IsEcdsa(Algorithm) ? 'S' : 'K'); blob[3] = (byte)(whole ? '2' : '1'); blob[4] = 32;
             var q = Public.Q.Normalize();
             BigIntegers.AsUnsignedByteArray(q.AffineXCoord.ToBigInteger(), blob, 8, 32);
             BigIntegers.AsUnsignedByteArray(q.AffineYCoord.ToBigInteger(), blob, 40, 32);
@@ -76,7 +76,7 @@ namespace System.Security.Cryptography
         }
 
         /// <summary>True for ECDSA, false for ECDH; any other algorithm is refused.</summary>
-        internal static bool Kind(CngAlgorithm algorithm)
+        internal static bool IsEcdsa(CngAlgorithm algorithm)
         {
             if (algorithm == CngAlgorithm.ECDsaP256) return true;
             if (algorithm == CngAlgorithm.ECDiffieHellmanP256) return false;
@@ -95,7 +95,7 @@ namespace System.Security.Cryptography
         public ECDsaCng(CngKey key)
         {
             if (key == null) throw new ArgumentNullException("key");
-            if (!CngKey.Kind(key.Algorithm)) throw new ArgumentException("ECDsaCng needs an ECDSA key.", "key");
+            if (!CngKey.IsEcdsa(key.Algorithm)) throw new ArgumentException("ECDsaCng needs an ECDSA key.", "key");
             this.key = key;
         }
         /// <summary>IEEE P1363 form (r || s, 64 bytes), which is what CNG gives, not DER.</summary>
@@ -122,7 +122,7 @@ namespace System.Security.Cryptography
         public ECDiffieHellmanCng(CngKey key)
         {
             if (key == null) throw new ArgumentNullException("key");
-            if (CngKey.Kind(key.Algorithm)) throw new ArgumentException("ECDiffieHellmanCng needs an ECDH key.", "key");
+            if (CngKey.IsEcdsa(key.Algorithm)) throw new ArgumentException("ECDiffieHellmanCng needs an ECDH key.", "key");
             Key = key;
         }
         /// <summary>CNG's hash derivation with no prepend or append: the digest of the X coordinate of the shared point.</summary>
@@ -130,7 +130,7 @@ namespace System.Security.Cryptography
         {
             if (otherPartyPublicKey == null) throw new ArgumentNullException("otherPartyPublicKey");
             if (Key == null) throw new ObjectDisposedException("ECDiffieHellmanCng");
-            if (CngKey.Kind(otherPartyPublicKey.Algorithm)) throw new ArgumentException("The peer key is not an ECDH key.", "otherPartyPublicKey");
+            if (CngKey.IsEcdsa(otherPartyPublicKey.Algorithm)) throw new ArgumentException("The peer key is not an ECDH key.", "otherPartyPublicKey");
             var agreement = new ECDHBasicAgreement(); agreement.Init(Key.Secret);
             byte[] shared = BigIntegers.AsUnsignedByteArray(32, agreement.CalculateAgreement(otherPartyPublicKey.Public));
             try

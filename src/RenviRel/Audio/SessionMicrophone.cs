@@ -30,7 +30,7 @@ namespace RenviRel.Audio {
         static string platformError;
         readonly Func<Guid, bool> canSend, canPlay; readonly Func<Guid, string, byte[], Task> send; readonly Action<string> log;
         readonly object gate = new object();
-        Guid sending; Guid playing;
+        Guid sendingSession; Guid playingSession;
         int captureDevice = -1, sinkDevice = -1, backlog; string operationError; bool disposed;
         Task outgoing = Task.CompletedTask;
         internal bool HasMicrophone { get { return captureDevice >= 0; } }
@@ -56,8 +56,8 @@ namespace RenviRel.Audio {
             string before = State();
             lock (gate) {
                 Probe();
-                if (audio.capture != null && !canSend(sending)) StopCapture(false);
-                if (audio.player != null && !canPlay(playing)) StopPlayer();
+                if (audio.capture != null && !canSend(sendingSession)) StopCapture(false);
+                if (audio.player != null && !canPlay(playingSession)) StopPlayer();
             }
             if (State() != before) Changed?.Invoke();
         }
@@ -146,13 +146,13 @@ namespace RenviRel.Audio {
             wave.RecordingStopped += (s, e) => { if (e.Exception != null) Failed(session, "ضبط میکروفون متوقف شد: " + e.Exception.Message); };
             try { wave.StartRecording(); }
             catch (Exception error) { wave.Dispose(); operationError = "ضبط میکروفون شروع نشد: " + error.Message; log("Microphone capture failed: " + error); return; }
-            audio.capture = wave; sending = session; operationError = null;
+            audio.capture = wave; sendingSession = session; operationError = null;
             Queue(session, "microphone-state", Encoding.UTF8.GetBytes("{\"sending\":true}"));
         }
         void StopCapture(bool announce) {
             var wave = audio.capture; if (wave == null) return;
             audio.capture = null; wave.Dispose();
-            if (announce) Queue(sending, "microphone-state", Encoding.UTF8.GetBytes("{\"sending\":false}"));
+            if (announce) Queue(sendingSession, "microphone-state", Encoding.UTF8.GetBytes("{\"sending\":false}"));
         }
         /// <summary>
         /// Packets leave one after another in recording order. While the link is slower than the
@@ -171,19 +171,19 @@ namespace RenviRel.Audio {
         }
         void Failed(Guid session, string reason) {
             string before = State();
-            lock (gate) { if (audio.capture == null || sending != session) return; StopCapture(false); operationError = reason; Probe(); }
+            lock (gate) { if (audio.capture == null || sendingSession != session) return; StopCapture(false); operationError = reason; Probe(); }
             log("Microphone stopped: " + reason);
             if (State() != before) Changed?.Invoke();
         }
         void Play(Guid session) {
-            if (audio.player != null && playing == session) return;
+            if (audio.player != null && playingSession == session) return;
             StopPlayer();
             if (!HasVirtualSink) return;
             var provider = new BufferedWaveProvider(Audio.Format) { BufferDuration = TimeSpan.FromSeconds(1), DiscardOnBufferOverflow = true };
             var output = new WaveOutEvent { DeviceNumber = sinkDevice, DesiredLatency = 200 };
             try { output.Init(provider); output.Play(); }
             catch (Exception error) { output.Dispose(); operationError = "پخش در میکروفون مجازی ممکن نشد: " + error.Message; log("Microphone playback failed: " + error); return; }
-            audio.player = output; audio.buffer = provider; playing = session; operationError = null;
+            audio.player = output; audio.buffer = provider; playingSession = session; operationError = null;
         }
         void StopPlayer() { var output = audio.player; audio.player = null; audio.buffer = null; output?.Dispose(); }
         static bool Sending(byte[] data) {

@@ -268,7 +268,7 @@ namespace RenviRel.Local
             try { stream.Dispose(); } catch { }
             client.Close();
             lock (pending) { foreach (var item in pending.Values) item.TrySetException(new IOException("اتصال محلی قطع شد.")); pending.Clear(); }
-            var received = Closed; if (received != null) received();
+            var handler = Closed; if (handler != null) handler();
             closed.TrySetResult(true);
         }
     }
@@ -395,9 +395,9 @@ namespace RenviRel.Local
                 // Refuses if someone else stored a third fingerprint for this address in the
                 // meantime.
                 if (hosts.TryGetValue(key, out stored) && stored != previous && stored != fingerprint) return false;
-                Directory.CreateDirectory(directory); hosts[key] = fingerprint; StringBuilder bytes = new StringBuilder();
-                foreach (var item in hosts) bytes.Append(item.Key).Append('|').Append(item.Value).Append('\n');
-                byte[] encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(bytes.ToString()), null, DataProtectionScope.CurrentUser);
+                Directory.CreateDirectory(directory); hosts[key] = fingerprint; StringBuilder text = new StringBuilder();
+                foreach (var item in hosts) text.Append(item.Key).Append('|').Append(item.Value).Append('\n');
+                byte[] encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(text.ToString()), null, DataProtectionScope.CurrentUser);
                 // Writing a unique temporary file and then replacing means the known-hosts file is
                 // never left half written.
                 string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp"; File.WriteAllBytes(temporary, encrypted);

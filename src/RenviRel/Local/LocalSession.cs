@@ -357,7 +357,7 @@ namespace RenviRel.Local {
             lock (gate) { if (ended) return; ended = true; }
             stop.Cancel();
             if (tunnel != null) tunnel.Dispose();
-            Action value = Closed; if (value != null) value();
+            Action handler = Closed; if (handler != null) handler();
         }
         public void Dispose() { peer.Dispose(); OnClosed(); }
     }
