@@ -9,8 +9,8 @@ using SevenZip.Compression.LZMA;
 namespace RenviRel.Lite {
     /// <summary>
     /// The native engine of the installed image, unpacked from the embedded payload into the
-    /// install root. Install stages the whole folder before swapping it in, so a failed install
-    /// never leaves a half-written engine where NativeEngineClient looks.
+    /// install root's engine folder. Install stages the whole folder before swapping it in, so a
+    /// failed install never leaves a half-written engine where NativeEngineClient looks.
     /// </summary>
     internal sealed class LiteNativeEngineDeployment : IDisposable {
         internal const string EngineFile = "RenviRel Engine.exe";

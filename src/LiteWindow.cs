@@ -87,7 +87,7 @@ namespace RenviRel.Lite {
 		DockOverlay(Bitmap image,Action clicked,bool background) {
 			this.image=image;this.clicked=clicked;FormBorderStyle=FormBorderStyle.None;ShowInTaskbar=false;AutoScaleMode=AutoScaleMode.None;
 			StartPosition=FormStartPosition.Manual;Size=image.Size;
-			// Reading Handle here creates the window handle during construction.
+			// Reading Handle here creates the foreground overlay's handle during construction.
 			Cursor=background?Cursors.Hand:DpiCursors.Get
 				(Cursors.Hand,DockScaling.ForScreen(Screen.PrimaryScreen),DockScaling.WindowDpi(Handle));
 		}

@@ -44,12 +44,12 @@ namespace RenviRel.Lite
         static FontFamily UiFamily() { try { return new FontFamily("Tahoma"); } catch (ArgumentException) { return FontFamily.GenericSansSerif; } }
         static string DataDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenviRelLite"); } }
         static string RecentPath { get { return Path.Combine(DataDirectory, "recent.json"); } }
+        /// <summary>Keeps a code's digit groups in order inside right-to-left text.</summary>
+        static string Ltr(string value) { return "\u202A" + value + "\u202C"; }
         /// <summary>
         /// Groups a nine-digit code in threes ("123 456 789"); anything else, such as an IP
         /// address, is returned as it is.
         /// </summary>
-        /// <summary>Keeps a code's digit groups in order inside right-to-left text.</summary>
-        static string Ltr(string value) { return "\u202A" + value + "\u202C"; }
         internal static string FormatCode(string value) { return value != null && value.Length == 9 && value.All(char.IsDigit) ? value.Substring(0, 3) + " " + value.Substring(3, 3) + " " + value.Substring(6) : value ?? ""; }
 
         internal MainForm(bool hosting, bool background)

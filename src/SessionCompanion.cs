@@ -26,7 +26,7 @@ namespace RenviRel.Lite
         [DllImport("user32.dll")] static extern bool DestroyIcon(IntPtr icon);
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] struct ShellFileInfo { internal IntPtr Icon; internal int Index; internal uint Attributes; [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] internal string Name; [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 80)] internal string Type; }
         /// <summary>
-        /// Scale is clamped to 1–2, so P(18) is 27 at 1.5 and 36 at any higher DPI.
+        /// Scale is clamped to 1–2, so P(18) runs from 18 to 36 (27 at 1.5).
         /// </summary>
         float Scale { get { return Math.Max(1f, Math.Min(2f, DockScaling.ForScreen(Screen.FromControl(owner)))); } }
         int P(float n) { return (int)Math.Round(n * Scale); }

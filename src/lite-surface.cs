@@ -221,7 +221,7 @@ namespace RenviRel.Lite
             {
                 if (cache.TryGetValue(key, out Owned cached)) return cached.Cursor;
 
-                IntPtr handle = CopyImage(original.Handle, 2 /* cursor */, width, height, 0x4000 /* copy from source */);
+                IntPtr handle = CopyImage(original.Handle, 2 /* cursor */, width, height, 0x4000 /* LR_COPYFROMRESOURCE */);
                 if (handle == IntPtr.Zero)
                     handle = CopyImage(original.Handle, 2, width, height, 0);
                 // When every copy fails, the original is returned and nothing is cached, so the

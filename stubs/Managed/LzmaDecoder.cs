@@ -1,5 +1,6 @@
-// Stand-in for the LZMA SDK's managed decoder (not served by NuGet): the two calls
-// LiteInstallation.Verify makes, handed on to SharpCompress's LZMA stream.
+// Stand-in for the LZMA SDK's managed decoder (not served by NuGet): the two calls that
+// LiteInstallation.Verify and LiteNativeEngineDeployment make, handed on to SharpCompress's
+// LZMA stream.
 using System;
 using System.IO;
 using SharpCompress.Compressors.LZMA;

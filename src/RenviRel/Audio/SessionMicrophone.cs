@@ -16,8 +16,8 @@ namespace RenviRel.Audio {
     /// </summary>
     internal sealed class SessionMicrophone : IDisposable {
         /// <summary>
-        /// Format is 16 kHz mono 16-bit: speech needs no more, and 100 ms is 3200 bytes, half the
-        /// 6410-byte packet bound. Mono lays out every field type of a class as soon as a method that creates it is
+        /// Format is 16 kHz mono 16-bit: speech needs no more, and 100 ms is 3200 bytes, half of
+        /// MaxPacket. Mono lays out every field type of a class as soon as a method that creates it is
         /// compiled: Program.Main, before its resolver for the embedded NAudio exists. So the NAudio
         /// objects live in this holder, which is laid out only once a microphone is used.
         /// </summary>
