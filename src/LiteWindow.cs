@@ -1,18 +1,9 @@
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Web.Script.Serialization;
 using Timer=System.Windows.Forms.Timer;
 
 namespace RenviRel.Lite {

@@ -2,14 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Diagnostics.CodeAnalysis;
 using System.Windows.Forms;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Net.NetworkInformation;
 
 namespace RenviRel.Lite {
     internal static class Program {

@@ -1,10 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using System.Runtime.Serialization.Json;
-using System.Windows.Forms;
 
 namespace RenviRel.Lite
 {

@@ -1,31 +1,8 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
 using System.IO.Pipes;
-using System.IO.MemoryMappedFiles;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.ServiceProcess;
-using Microsoft.Win32;
-using System.Runtime.CompilerServices;
-using System.Runtime.Serialization.Json;
-using System.Security;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Xml.Serialization;
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
-using SevenZip;
 
 namespace RenviRel.Lite {
   internal static class SecureAttentionClient {

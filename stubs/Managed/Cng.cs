@@ -2,7 +2,6 @@
 // Mono's throw NotImplementedException or are missing. Only P-256 and the members RenviRel Lite
 // calls, with BouncyCastle doing the arithmetic. CngAlgorithm, CngKeyBlobFormat and the creation
 // parameters stay Mono's.
-using System;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Crypto.Agreement;
 using Org.BouncyCastle.Crypto.Generators;

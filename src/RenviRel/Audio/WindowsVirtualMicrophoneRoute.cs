@@ -1,4 +1,3 @@
-using System;
 using RenviRel.Lite;
 
 namespace RenviRel.Audio {
